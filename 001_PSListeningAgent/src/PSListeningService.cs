@@ -88,27 +88,17 @@ namespace PSListeningAgent
 		
 		protected override void OnStart(string[] args)
 		{
-			IntPtr handle=this.ServiceHandle;
-			myServiceStatus.currentState = (int) State.SERVICE_START_PENDING;
-			SetServiceStatus(handle,ref myServiceStatus);
-
 			// if the thread is not up or it is stopped, start the thread
 			if(workerThread == null || (workerThread.ThreadState & (ThreadState.Unstarted | ThreadState.Stopped))!=0)
 			{
 				workerThread=new Thread(new ThreadStart(ServiceWorkerMethod));
 				workerThread.Start();
 			}
-
-			myServiceStatus.currentState = (int) State.SERVICE_RUNNING;
-			SetServiceStatus(handle, ref myServiceStatus);
 		}
 
 		protected override void OnStop()
 		{
-			Logger.Write("Got a stop command, requesting additional time...");
-
-			// 5 secs of extra time for this service.
-			RequestAdditionalTime(5000);
+			Logger.Write("Got a stop command...");
 
 			// if the thread is running...
 			if(workerThread!=null && workerThread.IsAlive)
@@ -217,7 +207,7 @@ namespace PSListeningAgent
 				}
 				if (listener_protocol.Equals("tcp"))
 				{
-				    chnl1=new TcpServerChannel(props,null,null);
+				    chnl1=new TcpServerChannel(props,null);
 					ChannelServices.RegisterChannel(chnl1, false);
 					Logger.Write("Tcp channel set up.");
 				}

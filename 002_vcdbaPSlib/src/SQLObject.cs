@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading;
 using Microsoft.Win32;
 using VcdbaUtils;
-using CMDUtil;
 using RcUtilWrap;
 
 namespace vcdbaPSlib
@@ -135,7 +134,7 @@ namespace vcdbaPSlib
             StringBuilder serrb = new StringBuilder();
             int pid = 0;
 
-            exitcode = vcdbautil.ExecCmd2(0, command, soutb, serrb, "", "", out pid);
+            exitcode = vcdbautil.ExecCmd2(0, command, soutb, serrb, "", "", ref pid);
 
             if (exitcode != 0)
             {

@@ -2,13 +2,11 @@ using System;
 using System.Security.Principal;
 using System.Data;
 using System.Data.SqlClient;
-using RcUtilWrapLib;
 using System.IO;
 using System.Net;
 using System.Xml;
 using System.Text.RegularExpressions; // for Regex searching.
 using Microsoft.Win32;
-using rmsql;
 using vcdbaPSlib;
 
 // This class  contains Resources that used for RM-SQL CLI 

@@ -1,13 +1,9 @@
 using System.ServiceProcess;
-using EventLogLib;
-using EventIDRes;
-using AppSettingsUtil;
 
 namespace BSagent
 {
 	partial class BSagent
 	{
-		public const int	listsnapshot_array_range = 512;
 		private static System.Diagnostics.EventLog eAppLog;
 
 		/// <summary>

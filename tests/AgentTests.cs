@@ -1,0 +1,17 @@
+using vcdbaPSlib;
+using Xunit;
+
+namespace RmsqlTests
+{
+    [Collection("agent")]
+    public class AgentTests
+    {
+        [Fact]
+        public void AgentAnswersRemoteGetVersion()
+        {
+            Assert.NotNull(Agent.Root);
+            SQLObject remote = (SQLObject)System.Activator.GetObject(typeof(SQLObject), "tcp://localhost:" + Agent.Port + "/SQLObject");
+            Assert.Equal("3.0", remote.getVersion());
+        }
+    }
+}
