@@ -26,7 +26,6 @@ namespace RmsqlTests
             Directory.CreateDirectory(Root + "/goodies");
             File.Copy(Path.Combine(Bin, "../stubs/goodies/RMReport.cmd"), Root + "/goodies/RMReport.cmd");
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Root + "/registry");
-            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Root + "/eventlog");
             Environment.SetEnvironmentVariable("ARRAY_STATE", Root + "/array.txt");
             Environment.SetEnvironmentVariable("SQLSERVERS", Root + "/sqlservers.txt");
@@ -52,6 +51,20 @@ namespace RmsqlTests
             key.SetValue("PortNo", port);
             key.SetValue("protocol", protocol);
             key.Close();
+        }
+
+        // A key's values as Mono's registry keeps them on disk (what other processes see), or
+        // null when the key is not there.
+        public static string Stored(string key)
+        {
+            string values = Root + "/registry/LocalMachine/" + key.Replace('\\', '/').ToLower() + "/values.xml";
+            return File.Exists(values) ? File.ReadAllText(values) : null;
+        }
+
+        public static void WriteRepository(string xml)
+        {
+            Directory.CreateDirectory(DataPath + Host);
+            File.WriteAllText(DataPath + Host + "/" + Host + "_RCSQLServerRepository.xml", xml);
         }
 
         // Runs rmsql as its users do, from the folder of the programs; returns its exit code.

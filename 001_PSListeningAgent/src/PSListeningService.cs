@@ -213,6 +213,7 @@ namespace PSListeningAgent
 				}
 				else if (listener_protocol.Equals("http"))
 				{
+					props.Remove("useIpAddress");
 					chnl2 = new HttpServerChannel(props,null);
 					ChannelServices.RegisterChannel(chnl2, false);
 					Logger.Write("Http channel set up.");

@@ -94,7 +94,7 @@ namespace vcdbaPSlib
         {
 
             result = vcdba.StandardOutput.ReadToEnd();
-
+            vcdba.WaitForExit();
             if (vcdba.HasExited)
             {
                 exitcode = vcdba.ExitCode;

@@ -142,6 +142,7 @@ namespace vcdbaPSlib
                 startinfo = p.StartInfo;
                 result = p.StandardOutput.ReadToEnd();
                 Logger.Write(remotelog, "result:" + result);
+                p.WaitForExit();
                 if (p.HasExited)
                 {
                     exitcode = p.ExitCode;

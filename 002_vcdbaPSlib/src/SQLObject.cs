@@ -397,7 +397,7 @@ namespace vcdbaPSlib
                 starttime = vcdba.StartTime;
                 startinfo = vcdba.StartInfo;
                 result = vcdba.StandardOutput.ReadToEnd();
-
+                vcdba.WaitForExit();
                 if (vcdba.HasExited)
                 {
                     exitcode = vcdba.ExitCode;

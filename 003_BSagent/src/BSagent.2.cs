@@ -855,10 +855,10 @@ static int Main(string[] args)
                     }
                     Logger.Write(debuglog, "Remove job request from local host ", 1);
                 }else{ 
-                    RegistryKey rcclean_host2 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
+                    RegistryKey rcclean_host2 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
                     if (rcclean_host2 != null)
                     {
-                        RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
+                        OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
                         rcclean_host2.Close();
                     }
                     Logger.Write(debuglog, "Remove job request from remote server " + sqlservername, 1);
@@ -1008,16 +1008,16 @@ static int Main(string[] args)
                         }else{
                             // For a remote -s, the same edit is made on that machine's registry
                             // through the remote base key.
-                            RegistryKey porttest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            RegistryKey porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             if (porttest1 == null)
                             {
-                                porttest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             else
                             {
                                 protocol = porttest1.GetValue("protocol").ToString();
-                                RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                                porttest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
 
                             porttest1.SetValue("PortNo", databasenumber);
@@ -1039,7 +1039,7 @@ static int Main(string[] args)
                             }
                         }else{
                             Logger.Write(debuglog, sqlservername+" query the port information", 0);
-                            RegistryKey porttest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            RegistryKey porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             if (porttest1 == null)
                             {
                                 Logger.Write(debuglog, sqlservername +"; current port number is: 9932", 1);
@@ -1083,17 +1083,17 @@ static int Main(string[] args)
                             protocoltest.Close();
                             Logger.Write(debuglog, "Updated the local protocol to " + protocol.ToLower(), 1);
                         }else{
-                            RegistryKey protocoltest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            RegistryKey protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             if (protocoltest1 == null)
                             {
                                 databasenumber = portno;
-                                protocoltest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             else
                             {
                                 databasenumber = protocoltest1.GetValue("PortNo").ToString();
-                                RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                                protocoltest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             protocoltest1.SetValue("PortNo", databasenumber);
                             protocoltest1.SetValue("protocol", protocol.ToLower());
@@ -1113,7 +1113,7 @@ static int Main(string[] args)
                             }
                         }else{
                             Logger.Write(debuglog, sqlservername+" query the port information", 0);
-                            RegistryKey protocoltest1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            RegistryKey protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             if (protocoltest1 == null)
                             {
                                 Logger.Write(debuglog, sqlservername+" current protocol is using: tcp", 1);
@@ -1373,7 +1373,7 @@ static int Main(string[] args)
                 if (create == true)
                 {
                     // check on the XML version
-                    version1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
+                    version1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
                     tempVersion = version1.GetValue("Version").ToString();
 
                     if (!tempVersion.Equals(Version))
@@ -1431,7 +1431,7 @@ static int Main(string[] args)
                             KeyFilePath =  KeyFilePath1 + "RCObject";
                             try
                             {
-                                version1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
+                                version1 = OpenHostBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
                             }catch(System.IO.IOException e){
                                 Logger.Write(debuglog, "- Failed to connect to target server: " + backuphost + ".\n", 1);
                                 Obj.close();
@@ -2990,7 +2990,7 @@ static int Main(string[] args)
                             KeyFilePath =  KeyFilePath1 + "RCObject";
                             Logger.Write(debuglog, "Target Server " +backuphost, 0);
                             try{
-                                version1 = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
+                                version1 = OpenHostBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
                             }catch(Exception e){
                                 Logger.Write(debuglog,e.ToString(), 0);
                                 Logger.Write(debuglog, "\nNetwork path for target server '" + backuphost + "' was not found.\n", 1);

@@ -314,7 +314,7 @@ Example:
             {
                 RegistryKey key;
 
-                key = RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, targetserver);
+                key = OpenHostBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, targetserver);
 
                 // A running job is shown only by the REQUEST subkey existing on the target; its
                 // values are not read. Any leftover REQUEST key blocks every new job on that host
@@ -381,7 +381,7 @@ Example:
             Logger.Write(log, "Local Ports founded..", 0);
             // The remote hive handle is replaced by its subkey here, so only the subkey is closed
             // below.
-            Removekey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, virtualserver);
+            Removekey = OpenHostBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, virtualserver);
             Removekey = Removekey.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL\PROTOCOL");
             if(Removekey==null)
                 Removeportno = "9932";
@@ -415,7 +415,7 @@ Example:
             // If the DataFilePath value is missing, the install default is used. The value is
             // joined to the server folder with no separator added, so it must end with a
             // backslash.
-            string DataFilePath = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", (@"C:\Program Files\ZENTETRA\VCDBA\SQL\Data\"));
+            string DataFilePath = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", (@"C:\Program Files\ZENTETRA\VCDBA\SQL\Data\"));
             string XMLfilename = server.ToUpper() + "_" + instance.ToUpper() + "_Policy.xml";
             XMLfilename = DataFilePath + server.ToUpper() + "\\" + XMLfilename;
             Logger.Write(log, "Reading from :" + XMLfilename, 0);
@@ -464,7 +464,7 @@ Example:
         private static string QueryPolicyNo_INST(ref int policyno, string server, string instance, string log)
         {
             Logger.Write(log, "<<QueryPolicyNo_INST>>", 0);
-            string DataFilePath = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", (@"C:\Program Files\ZENTETRA\VCDBA\SQL\Data\"));
+            string DataFilePath = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", (@"C:\Program Files\ZENTETRA\VCDBA\SQL\Data\"));
             string XMLfilename = server.ToUpper() + "_" + instance.ToUpper() + "_Policy.INST.xml";
             XMLfilename = DataFilePath + server.ToUpper() + "\\" + XMLfilename;
             Logger.Write(log, "Reading from :" + XMLfilename, 0);
@@ -527,7 +527,7 @@ Example:
             OutputFileHeaderNode.AppendChild(CreateInfoNode(log, SQLXML, "GeneratedOnHost", HostName.Equals("") ? Dns.GetHostName() : HostName));
 
             //create GeneratedByUser
-            OutputFileHeaderNode.AppendChild(CreateInfoNode(log, SQLXML, "GeneratedByUser", UserName.Equals("") ? WindowsIdentity.GetCurrent().User.ToString() : UserName));
+            OutputFileHeaderNode.AppendChild(CreateInfoNode(log, SQLXML, "GeneratedByUser", UserName.Equals("") ? UserSid(WindowsIdentity.GetCurrent()).ToString() : UserName));
 
             //create GeneratedOn
             OutputFileHeaderNode.AppendChild(CreateInfoNode(log, SQLXML, "GeneratedOn", DateTime.Equals("") ? System.DateTime.Now.ToString() : DateTime));

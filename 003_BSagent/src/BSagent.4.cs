@@ -622,7 +622,7 @@ namespace BSagent
 				Logger.Write(log, "current user:" + WindowsIdentity.GetCurrent().Name, 0);
 
 				string strFilePath = "";
-				SecurityIdentifier userSId = impersonatedIdentity.User;
+				SecurityIdentifier userSId = UserSid(impersonatedIdentity);
 
 				// AccountDomainSid is null for SIDs outside an account domain, such as well-known
 				// accounts, and this line would then throw.

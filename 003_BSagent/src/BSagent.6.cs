@@ -418,7 +418,7 @@ namespace BSagent {
 		public static string checkverison (string server, string log)
 		{
 			Logger.Write(log, "<<checkversion>>");
-			string version = (string)Registry.GetValue("HKEY_LOCAL_Machine\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "Version", "");			
+			string version = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "Version", "");			
 
 			return version;
 		} 
@@ -432,7 +432,7 @@ namespace BSagent {
 			int counter =0;
 			int mcount = 0;
 
-			string DATAFILE = (string)Registry.GetValue("HKEY_LOCAL_Machine\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "DataFilePath", "C:\\Program Files\\ZENTETRA\\VCDBA\\SQL\\Data\\");
+			string DATAFILE = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "DataFilePath", "C:\\Program Files\\ZENTETRA\\VCDBA\\SQL\\Data\\");
 
 			string file = "";
 			//generate the file name

@@ -22,7 +22,7 @@ namespace BSagent
            
             String result = "";
 
-            string RepPath = (String)Registry.GetValue("HKEY_LOCAL_Machine\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "DataFilePath", @"C:\Program Files\ZENTETRA\VCDBA\SQL\Data\");
+            string RepPath = (String)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "DataFilePath", @"C:\Program Files\ZENTETRA\VCDBA\SQL\Data\");
             String RepFile = "";
             if (!dr)
             {
@@ -41,7 +41,7 @@ namespace BSagent
                    MyDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
                    WindowsIdentity MyIdentity = new WindowsIdentity(WindowsIdentity.GetCurrent().Token);
                    Logger.Write(log, "current user:" + WindowsIdentity.GetCurrent().Name, 0);
-                   SecurityIdentifier sp = MyIdentity.User;
+                   SecurityIdentifier sp = UserSid(MyIdentity);
                    Logger.Write(log, "security ID:" + sp.Value, 0);
                    String currentsid = sp.Value;
                    bool system = false;
@@ -386,7 +386,7 @@ namespace BSagent
 
             myProcess.Start();
             result = myProcess.StandardOutput.ReadToEnd();
-            
+            myProcess.WaitForExit();
             if (myProcess.HasExited)
             {
                 exitcode = myProcess.ExitCode;
