@@ -67,7 +67,7 @@ namespace vcdbaPSlib
         {
             Logger.Write("Enter GenerateRMReport");
             
-            string tempPath = Path.GetTempPath() + "RMReport\\";
+            string tempPath = Path.GetTempPath() + "RMReport" + Path.DirectorySeparatorChar;
             string args = "/path=\"" + tempPath + "\"";
 
             Logger.Write("LocalTempPath:" + tempPath);
@@ -80,7 +80,7 @@ namespace vcdbaPSlib
 
             installpath = installpath.Remove(installpath.Length - 4);
 
-            CreateCLIProcess(args, installpath + @"goodies\RMReport.cmd");
+            CreateCLIProcess(args, Path.Combine(installpath, "goodies", "RMReport.cmd"));
 
             DirectoryInfo dirInfo = new DirectoryInfo(tempPath);
             FileInfo[] files = dirInfo.GetFiles();

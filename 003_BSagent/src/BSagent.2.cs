@@ -3352,7 +3352,7 @@ static int Main(string[] args)
                         //check this directory format
                         if (outputdirectory.Length < 3) {
                             ERROR_FLAG = true;
-                        } else if (outputdirectory[1] != ':') {
+                        } else if (outputdirectory[1] != ':' && !(Path.DirectorySeparatorChar == '/' && outputdirectory[0] == '/')) {
                             ERROR_FLAG = true;
                         }
                    
