@@ -14,7 +14,7 @@ namespace RmsqlTests
     // settings in a registry, log, data and array state of the run's own.
     public class Agent
     {
-        public const int Port = 9961;
+        public static readonly int Port = 9961;
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "rmsql-test-" + Guid.NewGuid().ToString("N"));
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string Host = System.Net.Dns.GetHostName().ToUpper();
@@ -35,6 +35,7 @@ namespace RmsqlTests
             rm.SetValue("LogFilePath", InstallPath + "Log/");
             rm.SetValue("Version", "3.0");
             rm.SetValue("Build", "1");
+            rm.Close();
             SetProtocol(Port.ToString(), "tcp");
             ChannelServices.RegisterChannel(new TcpClientChannel("tcp-client", null), false);
             Thread worker = new Thread(new PSListeningService().ServiceWorkerMethod);

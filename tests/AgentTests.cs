@@ -9,7 +9,6 @@ namespace RmsqlTests
         [Fact]
         public void AgentAnswersRemoteGetVersion()
         {
-            Assert.NotNull(Agent.Root);
             SQLObject remote = (SQLObject)System.Activator.GetObject(typeof(SQLObject), "tcp://localhost:" + Agent.Port + "/SQLObject");
             Assert.Equal("3.0", remote.getVersion());
         }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Threading;
 using Microsoft.Win32;
 using vcdbaPSlib;
 using Xunit;
@@ -81,14 +80,18 @@ namespace RmsqlTests
         }
 
         [Fact]
-        public void JobcleanDropsTheAgentsJobLock()
+        public void JobLockIsTakenDroppedAndCleaned()
         {
             SQLObject agent = (SQLObject)System.Activator.GetObject(typeof(SQLObject), "tcp://localhost:" + Agent.Port + "/SQLObject");
             agent.start("create -s " + Agent.Host);
-            for (int i = 0; i < 100 && Agent.Stored(@"SOFTWARE\ZENTETRA\VCDBA_SQL\REQUEST") == null; i++)
-                Thread.Sleep(100);
             Assert.Contains("request_arguments", Agent.Stored(@"SOFTWARE\ZENTETRA\VCDBA_SQL\REQUEST"));
             Assert.Equal(0, Agent.Rmsql(out output, "jobclean", "-s", Agent.Host));
+            Assert.Null(Agent.Stored(@"SOFTWARE\ZENTETRA\VCDBA_SQL\REQUEST"));
+            agent.close();
+            agent.start("create -s " + Agent.Host);
+            Assert.False(agent.status);
+            agent.close();
+            agent.close();
             Assert.Null(Agent.Stored(@"SOFTWARE\ZENTETRA\VCDBA_SQL\REQUEST"));
         }
 

@@ -111,6 +111,7 @@ namespace vcdbaPSlib
             {
                 status = true; //on warm
             }
+            key.Close();
         }
 
         public void close()
@@ -122,6 +123,7 @@ namespace vcdbaPSlib
             if (key != null)
             {
                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ZENTETRA\VCDBA_SQL\REQUEST");
+               key.Close();
             } 
         }
 
