@@ -18,12 +18,9 @@ namespace VcdbaUtils
             cli.StartInfo.RedirectStandardOutput = true;
             cli.StartInfo.RedirectStandardError = true;
             cli.Start();
-            string err = "";
-            cli.ErrorDataReceived += (s, e) => { if (e.Data != null) err += e.Data + "\n"; };
-            cli.BeginErrorReadLine();
             output.Append(cli.StandardOutput.ReadToEnd());
+            error.Append(cli.StandardError.ReadToEnd());
             cli.WaitForExit();
-            error.Append(err);
             exitcode = cli.ExitCode;
             return exitcode;
         }
