@@ -6,7 +6,8 @@
 //   instance|<target>|<product>|<edition>|<product level>|<version>|<clustered True/False>
 //   login|<target>|<login>|<sysadmin or user>
 //   database|<target>|<name>|<size MB>|<system True/False>|<primary file path>|<owner>|<status>
-// A target not described fails as an unreachable server does.
+// A target not described fails as an unreachable server does. Windows authentication (LoginSecure)
+// connects as the user running; a SQL Server login connects only where it is described.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -32,7 +33,7 @@ namespace Microsoft.SqlServer.Management.Common
 
         public string CurrentLogin()
         {
-            return string.IsNullOrEmpty(Login) ? Environment.UserName : Login;
+            return LoginSecure || string.IsNullOrEmpty(Login) ? Environment.UserName : Login;
         }
 
         public object ExecuteScalar(string sql)
@@ -40,7 +41,7 @@ namespace Microsoft.SqlServer.Management.Common
             Match role = Regex.Match(sql, @"IS_SRVROLEMEMBER\s*\(\s*'(\w+)'\s*\)", RegexOptions.IgnoreCase);
             if (!role.Success)
                 throw new Microsoft.SqlServer.Management.Smo.SmoException("The SQL Server stand-in answers IS_SRVROLEMEMBER only: " + sql);
-            Microsoft.SqlServer.Management.Smo.Description.Require(ServerInstance);
+            Microsoft.SqlServer.Management.Smo.Description.Require(this);
             return Microsoft.SqlServer.Management.Smo.Description.Roles(ServerInstance, CurrentLogin()).Contains(role.Groups[1].Value.ToLower()) ? 1 : 0;
         }
     }
@@ -78,11 +79,13 @@ namespace Microsoft.SqlServer.Management.Smo
             return Records("instance").FirstOrDefault(f => string.Compare(f[1], target, true) == 0);
         }
 
-        public static string[] Require(string target)
+        public static string[] Require(ServerConnection connection)
         {
-            string[] instance = Instance(target);
+            string[] instance = Instance(connection.ServerInstance);
             if (instance == null)
-                throw new SmoException("Failed to connect to server " + target + ": the server was not found or was not accessible.");
+                throw new SmoException("Failed to connect to server " + connection.ServerInstance + ": the server was not found or was not accessible.");
+            if (!connection.LoginSecure && Roles(connection.ServerInstance, connection.Login).Count == 0)
+                throw new SmoException("Login failed for user '" + connection.Login + "'.");
             return instance;
         }
 
@@ -151,16 +154,16 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public string InstanceName
         {
-            get { Description.Require(Target); int at = Target.IndexOf('\\'); return at < 0 ? "" : Target.Substring(at + 1); }
+            get { Description.Require(ConnectionContext); int at = Target.IndexOf('\\'); return at < 0 ? "" : Target.Substring(at + 1); }
         }
 
-        public Information Information { get { return new Information(Description.Require(Target)); } }
+        public Information Information { get { return new Information(Description.Require(ConnectionContext)); } }
 
         public DatabaseCollection Databases
         {
             get
             {
-                Description.Require(Target);
+                Description.Require(ConnectionContext);
                 return new DatabaseCollection(Description.Records("database").Where(f => string.Compare(f[1], Target, true) == 0)
                     .Select(f => new Database { Parent = this, f = f }).ToList());
             }

@@ -33,6 +33,7 @@ namespace RmsqlTests
             RegistryKey rm = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL");
             rm.SetValue("InstallPath", InstallPath);
             rm.SetValue("LogFilePath", InstallPath + "Log/");
+            rm.SetValue("DataFilePath", DataPath);
             rm.SetValue("Version", "3.0");
             rm.SetValue("Build", "1");
             rm.Close();

@@ -13,7 +13,8 @@ namespace RmsqlTests
 <Snapshot><VCTimestamp>202612011200</VCTimestamp><Ownership>S-1-22-1-0</Ownership><RCvv>salesvv</RCvv><RCsnapshotvv>salesvv_ro</RCsnapshotvv><Exposure MountPoint=""/mnt/sales"">{0}</Exposure></Snapshot>
 <Snapshot><VCTimestamp>202612021200</VCTimestamp><Ownership>S-1-22-1-0</Ownership><RCvv>salesvv</RCvv><RCsnapshotvv>salesvv_ro2</RCsnapshotvv></Snapshot>
 </Snapshots></Database>
-<Database><Name>hr</Name><Snapshots><Snapshot><VCTimestamp>202612031200</VCTimestamp><RCvv>hrvv</RCvv><RCsnapshotvv>hrvv_ro</RCsnapshotvv></Snapshot></Snapshots></Database>
+<Database><Name>hr</Name><Snapshots><Snapshot><VCTimestamp>202612031200</VCTimestamp><RCvv>hrvv</RCvv><RCsnapshotvv>hrvv_ro</RCsnapshotvv></Snapshot>
+<Snapshot><VCTimestamp>202612011200</VCTimestamp><RCvv>hrvv</RCvv><RCsnapshotvv>hrvv_ro1</RCsnapshotvv><Exposure MountPoint=""/mnt/hr"">{0}</Exposure></Snapshot></Snapshots></Database>
 </Databases></Instance></Instances></Server></SQLServerRepository>";
 
         string output;
@@ -35,6 +36,11 @@ namespace RmsqlTests
                 Assert.Contains("Current port number is: 9940", output);
                 Assert.Equal(1, Agent.Rmsql(out output, "port", "-n", "80"));
                 Assert.Contains("Port number should be in between 1024 and 65535", output);
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL\PROTOCOL", true);
+                key.DeleteValue("PortNo");
+                key.Close();
+                Agent.Rmsql(out output, "port");
+                Assert.Contains("Current port number is: 9932", output);
             }
             finally
             {
@@ -105,6 +111,7 @@ namespace RmsqlTests
             Assert.Equal(0, Agent.Rmsql(out output, "rcclean", "-s", Agent.Host, "-d", "sales", "-t", "202612011200"));
             Assert.Null(Agent.Stored(key));
             Assert.Equal(1, Agent.Rmsql(out output, "rcclean", "-s", Agent.Host, "-d", "sales", "-t", "202612011200"));
+            Assert.Equal(1, Agent.Rmsql(out output, "rcclean", "-s", Agent.Host, "-d", "sales", "-t", "202612011200", "-rccode", "1"));
         }
 
         [Fact]
@@ -117,6 +124,7 @@ namespace RmsqlTests
             Agent.Rmsql(out output, "display", "-s", Agent.Host, "-t", "202612011200");
             Assert.Contains("- Snapshot: salesvv_ro", output);
             Assert.Contains("- Exposure: " + Agent.Host + " [/mnt/sales]", output);
+            Assert.Contains("- Exposure: " + Agent.Host + " [/mnt/hr]", output);
         }
 
         [Fact]

@@ -91,6 +91,7 @@ namespace PSListeningAgent
 			// if the thread is not up or it is stopped, start the thread
 			if(workerThread == null || (workerThread.ThreadState & (ThreadState.Unstarted | ThreadState.Stopped))!=0)
 			{
+				stop.Reset();
 				workerThread=new Thread(new ThreadStart(ServiceWorkerMethod));
 				workerThread.Start();
 			}
@@ -190,7 +191,7 @@ namespace PSListeningAgent
 				Microsoft.Win32.RegistryKey rk3=Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
 				if (rk3 != null)
 				{
-					String strval = rk3.GetValue("PortNo").ToString();
+					String strval = rk3.GetValue("PortNo", listener_port).ToString();
 					listener_port = Int32.Parse(strval);
 				}
 				Logger.Write("Using Port: " + listener_port);

@@ -101,6 +101,7 @@ namespace vcdbaPSlib
                 exittime = vcdba.ExitTime;
                 processtime = vcdba.TotalProcessorTime;
             }
+            vcdba.Close();
         }
 
         public int getexit()

@@ -104,6 +104,7 @@ namespace vcdbaPSlib
                 starttime = p.StartTime;
                 startinfo = p.StartInfo;
                 result = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
                 if (p.HasExited)
                 {
                     exitcode = p.ExitCode;
@@ -114,6 +115,8 @@ namespace vcdbaPSlib
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                result = "";
+                exitcode = -1;
             }
             Console.WriteLine(exitcode.ToString());
             return result;

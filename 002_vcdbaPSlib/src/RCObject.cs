@@ -149,10 +149,13 @@ namespace vcdbaPSlib
                     exittime = p.ExitTime;
                     processtime = p.TotalProcessorTime;
                 }
+                p.Close();
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                result = "";
+                exitcode = -1;
             }
             Logger.Write(result);
             return result;
@@ -170,10 +173,10 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path");
             string instRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string dataFilePath = (string)Registry.GetValue(instRegKey, "DataFilePath", "");
+            string dataFilePath = (string)Registry.GetValue(instRegKey, "DataFilePath", "") ?? "";
             if (dataFilePath.Equals(""))
             {
-                string installPath = (string)Registry.GetValue(instRegKey, "InstallPath", "");
+                string installPath = (string)Registry.GetValue(instRegKey, "InstallPath", "") ?? "";
                 if (!installPath.Equals(""))
                 {
                     //Build the DataFilePath;

@@ -201,6 +201,7 @@ namespace vcdbaPSlib
             {
                 Directory.CreateDirectory(datapath);
             }           
+            key.Close();
             return datapath;
         }
         
@@ -218,6 +219,7 @@ namespace vcdbaPSlib
                     installpath = key.GetValue("InstallPath", "").ToString();
                     datapath = installpath + @"Data\";
                     key.SetValue("DataFilePath", datapath);
+                    key.Close();
                 }
                 catch (Exception e)
                 {
@@ -261,7 +263,7 @@ namespace vcdbaPSlib
         public bool IsBackupJobRunning()
         {
             Logger.Write(remotelog, "Checking if the backup job is running");
-            string curtimestamp = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL\Backup", "VCTimestamp", "-1");
+            string curtimestamp = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL\Backup", "VCTimestamp", "-1") ?? "-1";
             if (curtimestamp.Equals("-1"))
             {
                 return false;
@@ -406,11 +408,13 @@ namespace vcdbaPSlib
                     exittime = vcdba.ExitTime;
                     processtime = vcdba.TotalProcessorTime;
                 }
-                
+                vcdba.Close();
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                result = "";
+                exitcode = -1;
             }
             Console.WriteLine(exitcode.ToString());
             Logger.Write(result); 
@@ -456,8 +460,11 @@ namespace vcdbaPSlib
                 vcdba.StartInfo.RedirectStandardError = true;
 
                 vcdba.Start();
+                vcdba.BeginErrorReadLine();
                
                 string readOutput = vcdba.StandardOutput.ReadToEnd();
+                vcdba.WaitForExit();
+                vcdba.Close();
                 Logger.Write("Exit CreateCLIProcess");
             }
             catch (Exception e)
@@ -481,6 +488,7 @@ namespace vcdbaPSlib
                 vcdba.StartInfo.RedirectStandardOutput = true;
                 vcdba.StartInfo.RedirectStandardError = true;
                 vcdba.Start();
+                vcdba.BeginErrorReadLine();
                 string readOutput = vcdba.StandardOutput.ReadToEnd();
                 FileStream fOutput = new FileStream("C:\\wmic_output.txt", FileMode.Create, FileAccess.ReadWrite);
                 StreamWriter WriterOutput = new StreamWriter(fOutput);

@@ -1034,7 +1034,7 @@ static int Main(string[] args)
                             {
                                 Logger.Write(debuglog, "Current port number is: 9932", 1);
                             }else{
-                                Logger.Write(debuglog, "Current port number is: "+porttest.GetValue("PortNo").ToString(), 1);
+                                Logger.Write(debuglog, "Current port number is: "+porttest.GetValue("PortNo", "9932").ToString(), 1);
                                 porttest.Close();
                             }
                         }else{
@@ -1044,7 +1044,7 @@ static int Main(string[] args)
                             {
                                 Logger.Write(debuglog, sqlservername +"; current port number is: 9932", 1);
                             }else{
-                                Logger.Write(debuglog, sqlservername + "; current port number is: "+porttest1.GetValue("PortNo").ToString(), 1);
+                                Logger.Write(debuglog, sqlservername + "; current port number is: "+porttest1.GetValue("PortNo", "9932").ToString(), 1);
                                 porttest1.Close();
                             }
                         }
@@ -1074,7 +1074,7 @@ static int Main(string[] args)
                             }
                             else
                             {
-                                databasenumber = protocoltest.GetValue("PortNo").ToString();
+                                databasenumber = protocoltest.GetValue("PortNo", "9932").ToString();
                                 Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                                 protocoltest = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
@@ -1091,7 +1091,7 @@ static int Main(string[] args)
                             }
                             else
                             {
-                                databasenumber = protocoltest1.GetValue("PortNo").ToString();
+                                databasenumber = protocoltest1.GetValue("PortNo", "9932").ToString();
                                 OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                                 protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
@@ -1337,7 +1337,7 @@ static int Main(string[] args)
                 if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL")!=null)
                 {
                     RegistryKey porttest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                    portno = porttest.GetValue("PortNo").ToString();
+                    portno = porttest.GetValue("PortNo", "9932").ToString();
                 }
 
                 Logger.Write(debuglog, "Using Port: " + portno, 0);
@@ -2115,6 +2115,9 @@ static int Main(string[] args)
                                     args_full = passcode + " " + rmdebug + " restore -snap -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -d \"" + database + "\"";
                                 }
                             }
+                            if (!database.Equals("") && !instance.Equals("") && string.Compare(instance, "(local)", true)!=0) {
+                                args_full = args_full + " -i \"" + instance + "\"";
+                            }
                             string writerxml = sqlservername.ToUpper() + "_writer_" + vcdbatimestamp + ".xml";
                         
                             if (!System.IO.File.Exists(DataFilePath + "reserve\\" + writerxml)){
@@ -2375,7 +2378,7 @@ static int Main(string[] args)
                         brmreturn=Obj.isNBUinstalled();
                         // Media restore copies the NBU repository file to the agent and forwards
                         // the restore with -M.
-                        if (!brmreturn.Equals(null)){
+                        if (brmreturn != null){
                             string registryKeyFilter1 = "";
                             registryKeyFilter1 = sqlservername.ToUpper() + "_SQLNBUBackupRepository.xml";
                             DataFilePath = DataFilePath + sqlservername.ToUpper() + "\\";
@@ -2476,7 +2479,7 @@ static int Main(string[] args)
 
                     Logger.Write(debuglog,mountservername.ToUpper()+" Veritas Netbackup Checking...",1);
                     reserved=Obj.isNBUinstalled();
-                    if(reserved.Equals(null)==false){
+                    if(reserved != null){
                         Logger.Write(debuglog,"PASSED!!\n\n",1);
                         // The policy and schedule pair is checked only when the agent reports a
                         // master server and -M names this machine. The check is a substring match
@@ -3173,6 +3176,7 @@ static int Main(string[] args)
                                     //Checking the VC number from the "snapshot policy" file
                                     int noMount=0;
                                     int noVC=0;
+                                    string VC_to_remove="";
 
                                     string timestampremove = "";
                                     int currentRE = listsnapshot(sqlservername, instance, database, ref timestampremove, debuglog, distributed, ref noMount);
@@ -3181,13 +3185,16 @@ static int Main(string[] args)
 
                                     if (database.Equals(""))
                                     {
-                                        QueryPolicyNo_INST(ref noVC, sqlservername, instance, debuglog);
+                                        VC_to_remove = QueryPolicyNo_INST(ref noVC, sqlservername, instance, debuglog);
                                     }
                                     else
                                     {
-                                        QueryPolicyNo(ref noVC, sqlservername, instance, debuglog);
+                                        VC_to_remove = QueryPolicyNo(ref noVC, sqlservername, instance, debuglog);
                                     }
                                     Logger.Write(debuglog, "CurrentVCno :" + currentRE + " noVC: " + noVC, 0);
+
+                                    // A policy count of 0 is read as 256.
+                                    if (noVC == 0) noVC = 256;
 
                                     if (currentRE>=noVC)
                                     {
@@ -3200,7 +3207,7 @@ static int Main(string[] args)
                                         }
                                     }
                                     //Check total No of VC
-                                    if (currentRE+1 > noVC){
+                                    if (currentRE+1 > noVC && VC_to_remove.Equals("true")){
                                         string obsolete="";
                                         obsolete = passcode + " remove -s \"" + sqlservername + "\" -d \"" + database + "\" -t "+timestampremove;
                                         if (!instance.Equals("")&& string.Compare(instance, "(local)", true)!=0){
@@ -3272,6 +3279,7 @@ static int Main(string[] args)
                             }
                         }catch (Exception e1) {
                             Logger.Write(debuglog, e1.Message, 1);
+                            errcode = 1;
                         }
                         Obj.close();
 			        
@@ -3512,13 +3520,13 @@ static int Main(string[] args)
         return 0;
 
     }catch(Exception e){
-        // Any exception that escapes still ends the run with exit code 0.
+        // Any exception that escapes ends the run with exit code 1.
         if (e.ToString ().Contains("protocol violation") || e.ToString ().Contains("System.Net.Sockets.SocketException")){
             Console.WriteLine ("-You have invalid protocol setting or the agent is not started. \nMake sure all the hosts using the same port and protocol. Then restart the service to resolve this issue.");
         }
         Logger.Write(e.ToString());
     }
-    return 0;
+    return 1;
 }
 
 }

@@ -375,7 +375,7 @@ Example:
             if (key == null)
                 portno = "9932";
             else
-                portno = key.GetValue("PortNo").ToString();
+                portno = key.GetValue("PortNo", "9932").ToString();
             if (key != null)
                 key.Close();
             Logger.Write(log, "Local Ports founded..", 0);
@@ -386,7 +386,7 @@ Example:
             if(Removekey==null)
                 Removeportno = "9932";
             else
-                Removeportno = Removekey.GetValue("PortNo").ToString();
+                Removeportno = Removekey.GetValue("PortNo", "9932").ToString();
 
             if (Removekey != null)
                 Removekey.Close();
@@ -562,7 +562,7 @@ Example:
             // is set on it.
             if (!uid.Equals(""))
             {
-                conn.LoginSecure = true;
+                conn.LoginSecure = false;
                 conn.Login = uid;
                 conn.Password = pwd;
             }

@@ -268,11 +268,11 @@ namespace BSagent
 
                 conn = new ServerConnection(serverStr);
 
-                // A non-empty uid sets login, password and LoginSecure together; with an empty uid
-                // the connection defaults are used.
+                // A non-empty uid connects with that SQL Server login and password; with an empty
+                // uid the connection defaults are used.
                 if (!uid.Equals(""))
                 {
-                    conn.LoginSecure = true;
+                    conn.LoginSecure = false;
                     conn.Login = uid;
                     conn.Password = pwd;
                 }
@@ -625,8 +625,8 @@ namespace BSagent
 				SecurityIdentifier userSId = UserSid(impersonatedIdentity);
 
 				// AccountDomainSid is null for SIDs outside an account domain, such as well-known
-				// accounts, and this line would then throw.
-				Logger.Write(log, "security id:" + userSId.AccountDomainSid.Value, 0);
+				// accounts; it is then logged as empty.
+				Logger.Write(log, "security id:" + userSId.AccountDomainSid, 0);
 
 				string userIdValue = userSId.Value;
 
@@ -722,6 +722,7 @@ namespace BSagent
 
 			if(rk!=null)
 			{
+				rk.Close();
 				return true;
 			}
 			else
@@ -813,6 +814,7 @@ namespace BSagent
 			}
 			else
 			{
+				rk.Close();
 				Logger.Write(log, "There is another RC is running at the current database '"+database+"'",1);
 				return false;
 			}

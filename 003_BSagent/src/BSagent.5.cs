@@ -243,11 +243,11 @@ namespace BSagent
                                                             {
                                                                 Snapshot = node2.FirstChild.FirstChild.Value;
                                                                 vcdbaPSlib.Logger.Write(log, "timestamp is :" + Snapshot, 0);
-                                                                // The exposure counter and index are reset for each
-                                                                // snapshot. exposurelist is not cleared, so it keeps
-                                                                // growing across all matching snapshots.
+                                                                // The exposure counter, index and list are reset for
+                                                                // each snapshot.
                                                                 number_of_exposures = 0;
                                                                 exposure_index = 0;
+                                                                exposurelist.Clear();
                                                                 XmlNode node1;
                                                                 // A copy can appear under several databases. Each
                                                                 // match adds its output, and match stays 1 once any
@@ -299,10 +299,8 @@ namespace BSagent
                                                                             // the third shows none.
                                                                             if(number_of_exposures > 0)
                                                                             {
-                                                                                // exposure_index starts at 0 for each snapshot.
-                                                                                // Because exposurelist is never cleared, a second
-                                                                                // matching snapshot reads entries that an earlier
-                                                                                // snapshot added.
+                                                                                // exposure_index starts at 0 for each snapshot,
+                                                                                // and so does exposurelist.
                                                                                 vcdbaPSlib.Logger.Write(log, "\n    - Exposure: " + (string)exposurelist[exposure_index],1);
                                                                                 number_of_exposures = number_of_exposures - 1; 
                                                                                 exposure_index = exposure_index + 1;
@@ -334,6 +332,7 @@ namespace BSagent
                                         vcdbaPSlib.Logger.Write(log, "timestamp is :" + Snapshot, 0);
                                         number_of_exposures = 0;
                                         exposure_index = 0;
+                                        exposurelist.Clear();
                                         XmlNode node1;
                                         if (Snapshot.Equals(snap_timestamp))
                                         {
@@ -566,9 +565,10 @@ namespace BSagent
                                                                         {
                                                                             string VVName = node1.FirstChild.Value;
 
-                                                                            // Replace changes every "ro" in the name, not just a
-                                                                            // suffix. For example, "dbro.ro" becomes "dbrw.rw".
-                                                                            VVName = VVName.Replace("ro", "rw");
+                                                                            // Only the last "ro" in the name, the read-only
+                                                                            // marker, changes. For example, "dbro.ro" becomes
+                                                                            // "dbro.rw".
+                                                                            VVName = Regex.Replace(VVName, "ro(?!.*ro)", "rw");
                                                                             // Only letters, digits, underscore, dot and hyphen
                                                                             // are allowed, because the name is placed directly
                                                                             // inside the command string below.
@@ -628,7 +628,7 @@ namespace BSagent
                                                 {
                                                     string VVName = node1.FirstChild.Value;
 
-                                                    VVName = VVName.Replace("ro", "rw");
+                                                    VVName = Regex.Replace(VVName, "ro(?!.*ro)", "rw");
                                                     if (!Regex.IsMatch(VVName, @"^[A-Za-z0-9_.\-]+$"))
                                                     {
                                                         vcdbaPSlib.Logger.Write(log, "invalid volume name: " + VVName, 0);

@@ -46,6 +46,7 @@ namespace BSagent {
 				Logger.Write(log,"NBU server : " + nbuserver);
 				nbuschedule = regkey.GetValue("nbuschedule").ToString();
 				Logger.Write(log,"NBU schedule : " + nbuschedule);
+				regkey.Close();
 			}
 			else{	
 				Logger.Write(log,"Can not find the backup information.\n");
@@ -120,6 +121,7 @@ namespace BSagent {
 				Logger.Write(log,"NBU server : " + nbuserver);
 				nbuschedule = regkey.GetValue("nbuschedule").ToString();
 				Logger.Write(log,"NBU schedule : " + nbuschedule, 1);
+				regkey.Close();
 			}
 			else{	
 				Logger.Write(log,"Can not find the backup information.\n", 1);
@@ -174,7 +176,7 @@ namespace BSagent {
 						if ((!instance.Equals("")) && string.Compare(instance,"(local)",true)!=0)
 							arguments	= arguments + " -i \"" + instance + "\"";
 
-						if( RemoveClean(SQLObj, oldest, virtualserver, targetserver, database, instance, passcode, arguments, log, help, newversion, false, no_notify) !=0 ){
+						if( RemoveClean(SQLObj, oldest, virtualserver, targetserver, database, instance, passcode, arguments, log, help, true, newversion, no_notify) !=0 ){
 							Logger.Write(log,"- Failed to remove the '" + oldest  + "'", 1);
 							return 1;
 						}
@@ -517,6 +519,7 @@ namespace BSagent {
 					
 					/// if ok then attach the xml parser to it
 					string prevval	= "" ;
+					string prevmnt	= "" ;
 					do {
 						Logger.Write(log, "\nFind : " + inst.Name);
 						if ( inst.Name.Equals("Snapshot") ) {
@@ -529,13 +532,14 @@ namespace BSagent {
 											prevval=xnode.FirstChild.Value;
 											snapshots[counter] = prevval;
 											counter++ ;
+											prevmnt = "";
 										}
 								}
 								if ( xnode.Name.Equals("Exposure") ) {
 									Logger.Write(log, "\ntime Find " + xnode.FirstChild.Value);
-										if (!prevval.Equals(xnode.FirstChild.Value)){
+										if (!prevmnt.Equals(xnode.FirstChild.Value)){
 											/// to trap for the second release snapshot
-											prevval=xnode.FirstChild.Value;
+											prevmnt=xnode.FirstChild.Value;
 											mcount++ ;
 										}
 								}

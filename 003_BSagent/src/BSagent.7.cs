@@ -54,7 +54,7 @@ namespace BSagent
                    try
                    {
                        RMSQL_BYPASS = System.Environment.GetEnvironmentVariable("RMSQL_BYPASS");
-                       if (RMSQL_BYPASS.Equals(""))
+                       if (string.IsNullOrEmpty(RMSQL_BYPASS))
                        {
                            Logger.Write(log, "RMSQL_BYPASS is not set...", 0);
                        }
@@ -253,7 +253,7 @@ namespace BSagent
             }
 
             Logger.Write(log, " remote serial number: " + remote_serial, 0);
-            if (local_serial.Equals(remote_serial))
+            if (!local_serial.Equals("") && local_serial.Equals(remote_serial))
             {
                 Logger.Write(log, "PASSED!!\n", 0);
                 return true;
@@ -303,7 +303,8 @@ namespace BSagent
 
             Logger.Write(log, "version: " + remote_version, 0);
             
-            if (remote_version.CompareTo("2.2.3") >= 0)
+            Version level;
+            if (Version.TryParse(remote_version, out level) && level >= new Version("2.2.3"))
             {
                 Logger.Write(log, "PASSED!!\n", 1);
                 return true;
@@ -391,6 +392,7 @@ namespace BSagent
             {
                 exitcode = myProcess.ExitCode;
             }
+            myProcess.Close();
 
 
             return result;
