@@ -180,19 +180,18 @@ namespace PSListeningAgent
 
 		public void ServiceWorkerMethod()
 		{
-			TcpServerChannel chnl1 = null;
-			HttpServerChannel chnl2 = null;
+			TcpServerChannel tcpChannel = null;
+			HttpServerChannel httpChannel = null;
 
 
 
 			try
 			{
 				int listener_port = 9932;
-				Microsoft.Win32.RegistryKey rk3=Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-				if (rk3 != null)
+				RegistryKey protocolKey=Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+				if (protocolKey != null)
 				{
-					String strval = rk3.GetValue("PortNo", listener_port).ToString();
-					listener_port = Int32.Parse(strval);
+					listener_port = Int32.Parse(protocolKey.GetValue("PortNo", listener_port).ToString());
 				}
 				Logger.Write("Using Port: " + listener_port);
 				IDictionary props = new Hashtable();
@@ -200,23 +199,23 @@ namespace PSListeningAgent
 				props["useIpAddress"] = false;
 				string listener_protocol = "tcp";
 				Logger.Write("before from registry" + listener_protocol);
-				if (rk3 != null)
+				if (protocolKey != null)
 				{
-					listener_protocol = rk3.GetValue("protocol").ToString();
+					listener_protocol = protocolKey.GetValue("protocol").ToString();
 					Logger.Write("protocol from registry" + listener_protocol);
 
 				}
 				if (listener_protocol.Equals("tcp"))
 				{
-				    chnl1=new TcpServerChannel(props,null);
-					ChannelServices.RegisterChannel(chnl1, false);
+				    tcpChannel=new TcpServerChannel(props,null);
+					ChannelServices.RegisterChannel(tcpChannel, false);
 					Logger.Write("Tcp channel set up.");
 				}
 				else if (listener_protocol.Equals("http"))
 				{
 					props.Remove("useIpAddress");
-					chnl2 = new HttpServerChannel(props,null);
-					ChannelServices.RegisterChannel(chnl2, false);
+					httpChannel = new HttpServerChannel(props,null);
+					ChannelServices.RegisterChannel(httpChannel, false);
 					Logger.Write("Http channel set up.");
 				}
 				TrackingServices.RegisterTrackingHandler(new TrackingHandler());
@@ -254,11 +253,11 @@ namespace PSListeningAgent
 			{
 				Logger.Write(e.ToString());
 			}
-			if(chnl1 != null || chnl2 != null)
+			if(tcpChannel != null || httpChannel != null)
 			{
-				foreach(IChannel ichnl in ChannelServices.RegisteredChannels)
+				foreach(IChannel channel in ChannelServices.RegisteredChannels)
 				{
-				ChannelServices.UnregisterChannel(ichnl);
+				ChannelServices.UnregisterChannel(channel);
 				}
 			}
 		}
