@@ -86,8 +86,7 @@ namespace vcdbaPSlib
             vcdba.Start();
             starttime = vcdba.StartTime;
             startinfo = vcdba.StartInfo;
-            StreamReader readError = vcdba.StandardError;
-            string var = readError.ReadLine();
+            vcdba.StandardError.ReadLine();
         }
 
         private void GetResultsCLIProcess()

@@ -40,8 +40,8 @@ namespace vcdbaPSlib
             sysdrive = Environment.GetEnvironmentVariable("SystemDrive");
             Console.WriteLine(string.IsNullOrEmpty(sysdrive) ? "doesn't exist" : sysdrive);
             string instRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string valInstall = (string)Registry.GetValue(instRegKey, "LogFilePath", null);
-            remotelog = valInstall + "rmsql_remote.log";
+            string logFilePath = (string)Registry.GetValue(instRegKey, "LogFilePath", null);
+            remotelog = logFilePath + "rmsql_remote.log";
             localrcwrapper.ReloadRCGroupInformation();
             Logger.Write("New Log: " + remotelog);
         }

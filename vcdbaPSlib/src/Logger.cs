@@ -12,8 +12,8 @@ namespace vcdbaPSlib
     {
         public static bool Write(string logEntry)
         {
-            string historyPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "LogFilePath", null);
-            string logFile = historyPath + "RMSQLAgent.log";
+            string logFilePath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "LogFilePath", null);
+            string logFile = logFilePath + "RMSQLAgent.log";
 
             if (File.Exists(logFile))
             {

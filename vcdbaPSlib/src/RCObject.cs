@@ -33,8 +33,8 @@ namespace vcdbaPSlib
             sysdrive = Environment.GetEnvironmentVariable("SystemDrive");
             Console.WriteLine(string.IsNullOrEmpty(sysdrive) ? "doesn't exist" : sysdrive);
             string instRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string valInstall = (string)Registry.GetValue(instRegKey, "LogFilePath", null);
-            remotelog = valInstall + "rmsql_remote.log";
+            string logFilePath = (string)Registry.GetValue(instRegKey, "LogFilePath", null);
+            remotelog = logFilePath + "rmsql_remote.log";
             Logger.Write("New Log: " + remotelog);
         }
 
@@ -165,8 +165,8 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path");
             string instRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string valInstall = (string)Registry.GetValue(instRegKey, "Version", null);
-            return valInstall;
+            string version = (string)Registry.GetValue(instRegKey, "Version", null);
+            return version;
         }
 
         public string getDataPath()
@@ -200,8 +200,8 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager installation path");
             string instRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string valInstall = (string)Registry.GetValue(instRegKey, "InstallPath", null);
-            return valInstall;
+            string installPath = (string)Registry.GetValue(instRegKey, "InstallPath", null);
+            return installPath;
         }
 
 

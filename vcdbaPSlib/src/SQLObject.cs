@@ -50,10 +50,10 @@ namespace vcdbaPSlib
 
         public byte[] getBinaryFileContent(string sPathToRead)
         {
-            Int64  nFileHandle = 0;
-            if (ReportFileHandler.OpenReadDataFile(sPathToRead, ref nFileHandle))
+            Int64  nFileSize = 0;
+            if (ReportFileHandler.OpenReadDataFile(sPathToRead, ref nFileSize))
             {
-                return ReportFileHandler.ReadDataStream(nFileHandle);
+                return ReportFileHandler.ReadDataStream(nFileSize);
             }
             return null;
         }
@@ -356,11 +356,11 @@ namespace vcdbaPSlib
         {
             if (File.Exists(filename))
             {
-                string line;
+                string content;
                 StreamReader file = new StreamReader(filename);
-                line = file.ReadToEnd();
+                content = file.ReadToEnd();
                 file.Close();
-                return line;
+                return content;
             }
             else
             {

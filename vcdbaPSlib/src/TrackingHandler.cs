@@ -37,12 +37,11 @@ namespace vcdbaPSlib
             {
                 if (cd is ChannelDataStore)
                 {
-                    String cdStr;
                     foreach (String uri in ((ChannelDataStore)cd).ChannelUris)
                     {
-                        cdStr = uri;    // E.G.: 'cdStr' may now be "tcp://localhost:8085/hello".
+                        // E.G.: 'uri' may be "tcp://localhost:8085/hello".
                         Console.WriteLine(
-                              "      -- ChannelUris:" + cdStr
+                              "      -- ChannelUris:" + uri
                             );
                     }
                 }
