@@ -76,7 +76,7 @@ static int Main(string[] args)
         if (noargs >= 1){
             // This name is appended to "<server>_" to form the repository file name under each
             // server's data folder.
-            string registryKeyFilter = "RCSQLServerRepository.xml";
+            string repositoryFileName = "RCSQLServerRepository.xml";
 
             string sqlservername = "";
             string vcdbatimestamp = "";
@@ -102,11 +102,11 @@ static int Main(string[] args)
             string password = "";
             string rc_group_code="";
             string rmdebug = "";
-            string KeyFilePath = "";
-            string KeyFilePath1 = "";
+            string objectUrl = "";
+            string agentUrl = "";
             bool json=false, xml=false, bkstatus=false, create=false, mount=false, remove=false;
             bool display=false, clean=false, backup=false, RunPreJobCheck=true, remote=false, remoteresp=false;
-            bool rcclean=false, rc = false, bpeandbpe=false, POST=false, rw=false, f=false, repo=false;
+            bool rcclean=false, rc = false, bpmode=false, POST=false, rw=false, f=false, repo=false;
             bool nonotify=false, local=false, Querying=false, SnapMount=false, listhost=false, jobclean=false;
             bool unmntdb=false, portconfig=false, number_in=false, protocol_in=false;
             bool PPcase = false;
@@ -173,19 +173,19 @@ static int Main(string[] args)
 
             string debuglog = LogFilePath + "rmsql.log";
             Logger.Write(debuglog, "\nRMSQL: Recovery Manager for MS SQL Server, Version " + recovery_manager_version +"\nCopyright (C) 2006-2009 ZENTETRA Inc. All rights reserved.\n\n", 1);
-            string trouble="";
+            string loggedInput="";
             // This builds a copy of the command line for the log, with the value after -P replaced
             // by XXXX so the password is not written out.
             for (int walk = 0; walk < args.GetLength(0); walk++)
             {
                 if (walk > 0 && String.Equals(args[walk - 1], "-P")) {
-                    trouble += "XXXX";
+                    loggedInput += "XXXX";
                 } else {
-                    trouble+=args[walk];
+                    loggedInput+=args[walk];
                 }
-                trouble += " ";
+                loggedInput += " ";
             }
-            Logger.Write(debuglog, "## User original input string: " + trouble+"\n", 0);
+            Logger.Write(debuglog, "## User original input string: " + loggedInput+"\n", 0);
             // This loop is a single pass over the arguments. Options that take a value advance i
             // themselves, and each such option checks that a value follows before reading it.
             for (i = 0; i < args.GetLength(0); i++) 
@@ -612,7 +612,7 @@ static int Main(string[] args)
                     policy = true;
                     args_full += "policy ";
                 }else if (String.Equals(args[i].ToLower(), "bp")){
-                    bpeandbpe=true;
+                    bpmode=true;
                 }else if (String.Equals(args[i].ToLower(), "update")){
                     args_full += "update ";
                 }else if (String.Equals(args[i].ToLower(), "mnt")){
@@ -847,19 +847,19 @@ static int Main(string[] args)
                 // sqlservername was already filled with the local host name when -s was omitted,
                 // so this test only matches an explicit empty -s.
                 if (sqlservername.Equals ("")){
-                    RegistryKey rcclean_host = Registry.LocalMachine.OpenSubKey ("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\REQUEST");
-                    if (rcclean_host != null)
+                    RegistryKey requestKey = Registry.LocalMachine.OpenSubKey ("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\REQUEST");
+                    if (requestKey != null)
                     {
                         Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
-                        rcclean_host.Close();
+                        requestKey.Close();
                     }
                     Logger.Write(debuglog, "Remove job request from local host ", 1);
                 }else{ 
-                    RegistryKey rcclean_host2 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
-                    if (rcclean_host2 != null)
+                    RegistryKey remoteRequestKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
+                    if (remoteRequestKey != null)
                     {
                         OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
-                        rcclean_host2.Close();
+                        remoteRequestKey.Close();
                     }
                     Logger.Write(debuglog, "Remove job request from remote server " + sqlservername, 1);
                 }
@@ -989,63 +989,63 @@ static int Main(string[] args)
                         // The PROTOCOL key is rebuilt by delete and create. The stored protocol is
                         // read first, so setting the port keeps it.
                         if(loc==true){
-                            RegistryKey porttest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                            if (porttest == null)
+                            RegistryKey protocolKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
+                            if (protocolKey == null)
                             {
-                                porttest = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                protocolKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             else
                             {
-                                protocol = porttest.GetValue("protocol").ToString();
+                                protocol = protocolKey.GetValue("protocol").ToString();
                                 Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                                porttest = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                protocolKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                         
-                            porttest.SetValue("PortNo", databasenumber);
-                            porttest.SetValue("protocol", protocol.ToLower());
-                            porttest.Close();
+                            protocolKey.SetValue("PortNo", databasenumber);
+                            protocolKey.SetValue("protocol", protocol.ToLower());
+                            protocolKey.Close();
                             Logger.Write(debuglog, "Updated local port number to: " + databasenumber, 1);
                         }else{
                             // For a remote -s, the same edit is made on that machine's registry
                             // through the remote base key.
-                            RegistryKey porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                            if (porttest1 == null)
+                            RegistryKey remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            if (remoteProtocolKey == null)
                             {
-                                porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             else
                             {
-                                protocol = porttest1.GetValue("protocol").ToString();
+                                protocol = remoteProtocolKey.GetValue("protocol").ToString();
                                 OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                                porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
 
-                            porttest1.SetValue("PortNo", databasenumber);
-                            porttest1.SetValue("protocol", protocol.ToLower());
-                            porttest1.Close();
+                            remoteProtocolKey.SetValue("PortNo", databasenumber);
+                            remoteProtocolKey.SetValue("protocol", protocol.ToLower());
+                            remoteProtocolKey.Close();
                             Logger.Write(debuglog, "Updated the remote server " + sqlservername + " Port to " + databasenumber, 1);
                         }
                     }else{
                         // Without -n, the port is only shown. 9932 is shown when no PROTOCOL key
                         // exists.
                         if(loc==true){
-                            RegistryKey porttest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                            if (porttest == null)
+                            RegistryKey protocolKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
+                            if (protocolKey == null)
                             {
                                 Logger.Write(debuglog, "Current port number is: 9932", 1);
                             }else{
-                                Logger.Write(debuglog, "Current port number is: "+porttest.GetValue("PortNo", "9932").ToString(), 1);
-                                porttest.Close();
+                                Logger.Write(debuglog, "Current port number is: "+protocolKey.GetValue("PortNo", "9932").ToString(), 1);
+                                protocolKey.Close();
                             }
                         }else{
                             Logger.Write(debuglog, sqlservername+" query the port information", 0);
-                            RegistryKey porttest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                            if (porttest1 == null)
+                            RegistryKey remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            if (remoteProtocolKey == null)
                             {
                                 Logger.Write(debuglog, sqlservername +"; current port number is: 9932", 1);
                             }else{
-                                Logger.Write(debuglog, sqlservername + "; current port number is: "+porttest1.GetValue("PortNo", "9932").ToString(), 1);
-                                porttest1.Close();
+                                Logger.Write(debuglog, sqlservername + "; current port number is: "+remoteProtocolKey.GetValue("PortNo", "9932").ToString(), 1);
+                                remoteProtocolKey.Close();
                             }
                         }
                     }
@@ -1064,62 +1064,62 @@ static int Main(string[] args)
                             return 1;
                         }
                         if(loc==true){
-                            RegistryKey protocoltest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                            if (protocoltest == null)
+                            RegistryKey protocolKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
+                            if (protocolKey == null)
                             {
                                 // With no PROTOCOL key yet, the default port is written next to
                                 // the new protocol, so PortNo is always present afterwards.
                                 databasenumber = portno;
-                                protocoltest = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                protocolKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             else
                             {
-                                databasenumber = protocoltest.GetValue("PortNo", "9932").ToString();
+                                databasenumber = protocolKey.GetValue("PortNo", "9932").ToString();
                                 Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                                protocoltest = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                protocolKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
-                            protocoltest.SetValue("PortNo", databasenumber);
-                            protocoltest.SetValue("protocol", protocol.ToLower());
-                            protocoltest.Close();
+                            protocolKey.SetValue("PortNo", databasenumber);
+                            protocolKey.SetValue("protocol", protocol.ToLower());
+                            protocolKey.Close();
                             Logger.Write(debuglog, "Updated the local protocol to " + protocol.ToLower(), 1);
                         }else{
-                            RegistryKey protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                            if (protocoltest1 == null)
+                            RegistryKey remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            if (remoteProtocolKey == null)
                             {
                                 databasenumber = portno;
-                                protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
                             else
                             {
-                                databasenumber = protocoltest1.GetValue("PortNo", "9932").ToString();
+                                databasenumber = remoteProtocolKey.GetValue("PortNo", "9932").ToString();
                                 OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                                protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                                remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
                             }
-                            protocoltest1.SetValue("PortNo", databasenumber);
-                            protocoltest1.SetValue("protocol", protocol.ToLower());
-                            protocoltest1.Close();
+                            remoteProtocolKey.SetValue("PortNo", databasenumber);
+                            remoteProtocolKey.SetValue("protocol", protocol.ToLower());
+                            remoteProtocolKey.Close();
                             Logger.Write(debuglog, "Updated the remote server " + sqlservername + "'s protocol to " + protocol.ToLower(), 1);
                         }
                         Logger.Write(debuglog, "\nPlease restart ", 1);
                     }else{
                         if(loc==true){
-                            RegistryKey protocoltest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                            if (protocoltest == null)
+                            RegistryKey protocolKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
+                            if (protocolKey == null)
                             {
                                 Logger.Write(debuglog, "Current protocol is using: tcp", 1);
                             }else{
-                                Logger.Write(debuglog, "Current protocol is using: "+protocoltest.GetValue("protocol").ToString(), 1);
-                                protocoltest.Close();
+                                Logger.Write(debuglog, "Current protocol is using: "+protocolKey.GetValue("protocol").ToString(), 1);
+                                protocolKey.Close();
                             }
                         }else{
                             Logger.Write(debuglog, sqlservername+" query the port information", 0);
-                            RegistryKey protocoltest1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
-                            if (protocoltest1 == null)
+                            RegistryKey remoteProtocolKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
+                            if (remoteProtocolKey == null)
                             {
                                 Logger.Write(debuglog, sqlservername+" current protocol is using: tcp", 1);
                             }else{
-                                Logger.Write(debuglog, sqlservername+" current protocol is using: "+protocoltest1.GetValue("protocol").ToString(), 1);
-                                protocoltest1.Close();
+                                Logger.Write(debuglog, sqlservername+" current protocol is using: "+remoteProtocolKey.GetValue("protocol").ToString(), 1);
+                                remoteProtocolKey.Close();
                             }
                         }
                     }
@@ -1265,46 +1265,46 @@ static int Main(string[] args)
                     RegistryKey status = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP");
                     if (status != null)
                     {
-                        string[] itemNames = status.GetSubKeyNames();
-                        for (int i20 = 0; i20 < itemNames.Length; i20++)
+                        string[] serverNames = status.GetSubKeyNames();
+                        for (int serverIndex = 0; serverIndex < serverNames.Length; serverIndex++)
                         {
-                            RegistryKey itemkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + itemNames[i20]);
-                            string[] itemNames1 = itemkey.GetSubKeyNames();
-                            for (int j = 0; j < itemNames1.Length; j++)
+                            RegistryKey serverKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + serverNames[serverIndex]);
+                            string[] instanceDatabaseNames = serverKey.GetSubKeyNames();
+                            for (int j = 0; j < instanceDatabaseNames.Length; j++)
                             {
-                                string serverandinstance = "";
-                                string remain = "";
-                                string database1="";
+                                string instanceDatabase = "";
+                                string instanceName = "";
+                                string databaseName="";
 
-                                serverandinstance = itemNames1[j];
+                                instanceDatabase = instanceDatabaseNames[j];
                                 // Subkeys are named "<INSTANCE>@@<DATABASE>". The part after @@ is
                                 // empty for an instance-level entry; for example, "(LOCAL)@@"
-                                // gives database1 = "".
-                                int indexnum = serverandinstance.IndexOf("@@");
-                                remain = serverandinstance.Substring(0, indexnum);
-                                if((indexnum+2)<serverandinstance.Length){
-                                    database1 = serverandinstance.Substring(indexnum+2);
+                                // gives databaseName = "".
+                                int indexnum = instanceDatabase.IndexOf("@@");
+                                instanceName = instanceDatabase.Substring(0, indexnum);
+                                if((indexnum+2)<instanceDatabase.Length){
+                                    databaseName = instanceDatabase.Substring(indexnum+2);
                                 }
-                                if (remain.Equals(""))
+                                if (instanceName.Equals(""))
                                 {
                                     Logger.Write(debuglog, " Missing Instance name in backup registry", 1);
                                 }
 
-                                RegistryKey itemkey1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + itemNames[i20] + "\\" + itemNames1[j]);
-                                string[] itemNames2 = itemkey1.GetSubKeyNames();
+                                RegistryKey instanceDatabaseKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + serverNames[serverIndex] + "\\" + instanceDatabaseNames[j]);
+                                string[] timestampNames = instanceDatabaseKey.GetSubKeyNames();
 
-                                for (int k = 0; k < itemNames2.Length; k++)
+                                for (int k = 0; k < timestampNames.Length; k++)
                                 {
                                     // The REMOTE subkey is a sibling of the timestamp keys and is
                                     // skipped, so only timestamps are listed.
-                                    if (!itemNames2[k].Equals("REMOTE"))
+                                    if (!timestampNames[k].Equals("REMOTE"))
                                     {
-                                        Logger.Write(debuglog, itemNames[i20] + "->" + remain + "->" + database1 + "->" + itemNames2[k] + "\n", 1);
+                                        Logger.Write(debuglog, serverNames[serverIndex] + "->" + instanceName + "->" + databaseName + "->" + timestampNames[k] + "\n", 1);
                                     }
                                 }
-                                itemkey1.Close();
+                                instanceDatabaseKey.Close();
                             }
-                            itemkey.Close();
+                            serverKey.Close();
                         }
                         return 0;
                     }
@@ -1314,12 +1314,12 @@ static int Main(string[] args)
                     RegistryKey status = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper());
                     if (status != null)
                     {
-                        string[] itemNames = status.GetSubKeyNames();
-                        for (int i21 = 0; i21 < itemNames.Length; i21++)
+                        string[] timestampNames = status.GetSubKeyNames();
+                        for (int timestampIndex = 0; timestampIndex < timestampNames.Length; timestampIndex++)
                         {
-                            if (!itemNames[i21].Equals("REMOTE"))
+                            if (!timestampNames[timestampIndex].Equals("REMOTE"))
                             {
-                                Logger.Write(debuglog, sqlservername.ToUpper() + "->" + instance.ToUpper() + "->" + database.ToUpper() + "->" + itemNames[i21] + "\n", 1);
+                                Logger.Write(debuglog, sqlservername.ToUpper() + "->" + instance.ToUpper() + "->" + database.ToUpper() + "->" + timestampNames[timestampIndex] + "\n", 1);
                                 // For one database, only the first timestamp found is printed
                                 // before returning.
                                 return 0;
@@ -1336,28 +1336,28 @@ static int Main(string[] args)
                 // apply when the key is absent, and every host must match for the URLs to connect.
                 if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL")!=null)
                 {
-                    RegistryKey porttest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                    portno = porttest.GetValue("PortNo", "9932").ToString();
+                    RegistryKey portKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
+                    portno = portKey.GetValue("PortNo", "9932").ToString();
                 }
 
                 Logger.Write(debuglog, "Using Port: " + portno, 0);
                 Logger.Write(debuglog, "Server is:" + sqlservername + " Target is:" + mountservername, 0);
-                RegistryKey protocoltest = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
-                if (protocoltest != null)
+                RegistryKey protocolKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\PROTOCOL");
+                if (protocolKey != null)
                 {
-                    protocol = protocoltest.GetValue("protocol").ToString();
+                    protocol = protocolKey.GetValue("protocol").ToString();
                 }else{
                     protocol = "tcp";
                 }
-                KeyFilePath = protocol + "://" + mountservername + ":" + portno + "/";
-                KeyFilePath1 = protocol + "://" + System.Net.Dns.GetHostName().ToUpper() + ":" + portno + "/";
+                objectUrl = protocol + "://" + mountservername + ":" + portno + "/";
+                agentUrl = protocol + "://" + System.Net.Dns.GetHostName().ToUpper() + ":" + portno + "/";
 
-                WellKnownClientTypeEntry entry1 = new WellKnownClientTypeEntry(typeof(LocalObject), KeyFilePath1 + "LocalObject");
+                WellKnownClientTypeEntry entry1 = new WellKnownClientTypeEntry(typeof(LocalObject), agentUrl + "LocalObject");
                 // Registering the well-known client type makes the next "new LocalObject()" a
                 // proxy to the agent on this host, not a local instance.
                 RemotingConfiguration.RegisterWellKnownClientType(entry1);
 
-                Logger.Write(debuglog, "LocalObj:" + KeyFilePath1 + "LocalObject", 0);
+                Logger.Write(debuglog, "LocalObj:" + agentUrl + "LocalObject", 0);
                 LocalObject LocalObj = new LocalObject();
                 // The Remote Copy license is checked only for rc runs that are not listhost, xml
                 // or postbackup.
@@ -1366,15 +1366,15 @@ static int Main(string[] args)
                     return 1;
                 }
                 Logger.Write(debuglog, "Server is:" + sqlservername + " Target is:" + mountservername, 0);
-                KeyFilePath = KeyFilePath + "SQLObject";
-                RegistryKey version1 = null;
+                objectUrl = objectUrl + "SQLObject";
+                RegistryKey versionKey = null;
                 string tempVersion = "";
                 // create requires the -s machine to report the same package Version as this one.
                 if (create == true)
                 {
                     // check on the XML version
-                    version1 = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
-                    tempVersion = version1.GetValue("Version").ToString();
+                    versionKey = OpenHostBaseKey(RegistryHive.LocalMachine, sqlservername).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
+                    tempVersion = versionKey.GetValue("Version").ToString();
 
                     if (!tempVersion.Equals(Version))
                     {
@@ -1384,11 +1384,11 @@ static int Main(string[] args)
                 }
 
                 //determine if we need to get a new object or use the current one
-                WellKnownClientTypeEntry entry = new WellKnownClientTypeEntry (typeof (SQLObject),KeyFilePath);
+                WellKnownClientTypeEntry entry = new WellKnownClientTypeEntry (typeof (SQLObject),objectUrl);
                 // From here on, "new SQLObject()" returns a proxy to the agent on the target host.
                 RemotingConfiguration.RegisterWellKnownClientType(entry);
 
-                Logger.Write(debuglog, "SQLObj:" + KeyFilePath, 0);
+                Logger.Write(debuglog, "SQLObj:" + objectUrl, 0);
                 SQLObject Obj = new SQLObject();
 	    
                 // When the target agent has no data path set, one is set before any repository
@@ -1426,18 +1426,18 @@ static int Main(string[] args)
                             {
                                 return 1;
                             }
-                            KeyFilePath1 = protocol + "://" + backuphost + ":" + portno + "/";
+                            agentUrl = protocol + "://" + backuphost + ":" + portno + "/";
                             Logger.Write(debuglog, "Server is:" + sqlservername + " Target is:" + backuphost, 0);
-                            KeyFilePath =  KeyFilePath1 + "RCObject";
+                            objectUrl =  agentUrl + "RCObject";
                             try
                             {
-                                version1 = OpenHostBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
+                                versionKey = OpenHostBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
                             }catch(System.IO.IOException e){
                                 Logger.Write(debuglog, "- Failed to connect to target server: " + backuphost + ".\n", 1);
                                 Obj.close();
                                 return 1; 
                             }
-                            tempVersion = version1.GetValue("Version").ToString();
+                            tempVersion = versionKey.GetValue("Version").ToString();
 
                             if (!tempVersion.Equals(Version))
                             {
@@ -1445,10 +1445,10 @@ static int Main(string[] args)
                                 return 1;	                       
                             }
 
-                            WellKnownClientTypeEntry entry5 = new WellKnownClientTypeEntry(typeof(RCObject), KeyFilePath);
+                            WellKnownClientTypeEntry entry5 = new WellKnownClientTypeEntry(typeof(RCObject), objectUrl);
                             RemotingConfiguration.RegisterWellKnownClientType(entry5);
 
-                            Logger.Write(debuglog, "RCObject:" + KeyFilePath, 0);
+                            Logger.Write(debuglog, "RCObject:" + objectUrl, 0);
                             RemoteObj = new RCObject();
                             // This first remote call makes a connection failure show up now, as a
                             // SocketException, before any copy is taken.
@@ -1540,25 +1540,25 @@ static int Main(string[] args)
                         // In bp mode, the new timestamp is left in a "<server>_<database>" key for
                         // the backup verb to read. When that key already exists, another backup is
                         // running and the new copy is removed.
-                        if (bpeandbpe == true){
-                            string tempinstance = sqlservername + "_" + database;
-                            RegistryKey rcclean_host3 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + tempinstance, true);
-                            if (rcclean_host3 == null){
-                                rcclean_host3 = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\" + tempinstance);
-                                rcclean_host3.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + tempinstance, true);
-                                rcclean_host3.SetValue("timestamp", vcdbatimestamp);
+                        if (bpmode == true){
+                            string bpKeyName = sqlservername + "_" + database;
+                            RegistryKey bpKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + bpKeyName, true);
+                            if (bpKey == null){
+                                bpKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\" + bpKeyName);
+                                bpKey.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + bpKeyName, true);
+                                bpKey.SetValue("timestamp", vcdbatimestamp);
                                 Logger.Write(debuglog, "recording the virtual copy timestamp", 0);
                             }else{
                                 Logger.Write(debuglog, "There is already a backup is performing at this database at this time.\n", 1);
-                                string device41 = passcode + " " + rmdebug + " remove -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -d \"" + database + "\"";
+                                string removeArgs = passcode + " " + rmdebug + " remove -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -d \"" + database + "\"";
 
                                 // The -i option is added to forwarded commands only for a named
                                 // instance, not for an empty value or "(local)" in any case.
                                 if (!instance.Equals("") && string.Compare(instance, "(local)", true)!=0) {
-                                    device41 = device41 + " -i \"" + instance + "\"";
+                                    removeArgs = removeArgs + " -i \"" + instance + "\"";
                                 }
 				                
-                                if (RemoveClean(Obj, vcdbatimestamp, sqlservername, mountservername, database, instance, passcode, device41, debuglog, Querying, true, false, nonotify)==0){
+                                if (RemoveClean(Obj, vcdbatimestamp, sqlservername, mountservername, database, instance, passcode, removeArgs, debuglog, Querying, true, false, nonotify)==0){
                                     Obj.close();
                                     return 0;
                                 }else{
@@ -1604,9 +1604,9 @@ static int Main(string[] args)
                             ArrayList LUN = new ArrayList();
                             string rcgname = "";
                             Logger.Write(debuglog, "Data File path: " + DataFilePath + "\n", 0);
-                            string registryKeyFilter1 = DataFilePath + sqlservername + "\\XMLDoc\\reserve\\" + vcdbatimestamp + "_snapshotinfo.xml";
-                            Logger.Write(debuglog, "Snapshotinfo file : " + registryKeyFilter1 + "\n", 0);
-                            if (getbaseVVsROsRWs(registryKeyFilter1, ref destVV, ref snapshotVV, ref backupcontent,debuglog) == 0)
+                            string snapshotinfoFile = DataFilePath + sqlservername + "\\XMLDoc\\reserve\\" + vcdbatimestamp + "_snapshotinfo.xml";
+                            Logger.Write(debuglog, "Snapshotinfo file : " + snapshotinfoFile + "\n", 0);
+                            if (getbaseVVsROsRWs(snapshotinfoFile, ref destVV, ref snapshotVV, ref backupcontent,debuglog) == 0)
                             {
                                 // The first base volume identifies the Remote Copy group. When no
                                 // group holds it, the new copy is removed and the run exits 1 even
@@ -1638,9 +1638,9 @@ static int Main(string[] args)
                                     return 1;
                                 }
 
-                                for (int i5 = 0; i5 < destVV.Count; i5++)
+                                for (int vvIndex = 0; vvIndex < destVV.Count; vvIndex++)
                                 {
-                                    Logger.Write(debuglog, "basevv: "+(string)destVV[i5], 0);
+                                    Logger.Write(debuglog, "basevv: "+(string)destVV[vvIndex], 0);
                                 }
 
                                 // The group must hold every base volume of the copy, or the sync
@@ -1654,13 +1654,13 @@ static int Main(string[] args)
                                 // The sync command pairs each base volume with its snapshot in
                                 // order, as "base:snap". The two lists must be the same length and
                                 // order.
-                                string proccedure = "syncrcopy " + rcgname + " ";
-                                for (int i5 = 0; i5 < snapshotVV.Count; i5++)
+                                string syncCommand = "syncrcopy " + rcgname + " ";
+                                for (int vvIndex = 0; vvIndex < snapshotVV.Count; vvIndex++)
                                 {
-                                    proccedure = proccedure + destVV[i5] + ":" + (string)snapshotVV[i5] + " ";
+                                    syncCommand = syncCommand + destVV[vvIndex] + ":" + (string)snapshotVV[vvIndex] + " ";
                                 }
-                                Logger.Write(debuglog, "exec: " + proccedure + "\n", 0);
-                                Logger.Write(debuglog, LocalObj.PipeExecute(proccedure) + "\n", 0);
+                                Logger.Write(debuglog, "exec: " + syncCommand + "\n", 0);
+                                Logger.Write(debuglog, LocalObj.PipeExecute(syncCommand) + "\n", 0);
                                 if (LocalObj.getExitcode() != 0)
                                 {
                                     Logger.Write(debuglog, "Error during Remote Copy RO creation.", 1);
@@ -1704,32 +1704,32 @@ static int Main(string[] args)
                                 // reserve folder and then deleted here. The remoterun step on the
                                 // secondary reads them from there.
                                 try{
-                                    string registryKeyFilter2 = DataFilePath + sqlservername + "\\XMLDoc\\reserve\\" + sqlservername + "_" + vcdbatimestamp + ".xml";
-                                    string document = GetXMLPlain(registryKeyFilter2, debuglog);
-                                    Logger.Write(debuglog, "snapshotinfo xml @" + registryKeyFilter2, 0);
+                                    string timestampXmlFile = DataFilePath + sqlservername + "\\XMLDoc\\reserve\\" + sqlservername + "_" + vcdbatimestamp + ".xml";
+                                    string document = GetXMLPlain(timestampXmlFile, debuglog);
+                                    Logger.Write(debuglog, "snapshotinfo xml @" + timestampXmlFile, 0);
                                     Logger.Write(debuglog, "snapshotinfo xml will locate @" + RemoteObj.getDataPath()+sqlservername.ToUpper()+"\\XMLDoc\\reserve\\" + sqlservername + "_" + vcdbatimestamp + ".xml", 0);
                                     RemoteObj.verifyDir( RemoteObj.getDataPath()+sqlservername.ToUpper()+"\\XMLDoc\\reserve\\");
                                     RemoteObj.saveXMLPlain(document, RemoteObj.getDataPath() + sqlservername.ToUpper() + "\\XMLDoc\\reserve\\" + sqlservername + "_" + vcdbatimestamp + ".xml");
 
-                                    document = GetXMLPlain(registryKeyFilter1, debuglog);
-                                    Logger.Write(debuglog, "backupdoc xml @" + registryKeyFilter1, 0);
+                                    document = GetXMLPlain(snapshotinfoFile, debuglog);
+                                    Logger.Write(debuglog, "backupdoc xml @" + snapshotinfoFile, 0);
                                     RemoteObj.saveXMLPlain(document, RemoteObj.getDataPath() + sqlservername.ToUpper() + "\\XMLDoc\\reserve\\" + vcdbatimestamp + "_snapshotinfo.xml");
 
-                                    string registryKeyFilter3 = DataFilePath + sqlservername + "\\XMLDoc\\reserve\\" + sqlservername + "_writer_" + vcdbatimestamp + ".xml";
-                                    document = GetXMLPlain(registryKeyFilter3, debuglog);
-                                    Logger.Write(debuglog, "backupdoc xml @" + registryKeyFilter3, 0);
+                                    string writerXmlFile = DataFilePath + sqlservername + "\\XMLDoc\\reserve\\" + sqlservername + "_writer_" + vcdbatimestamp + ".xml";
+                                    document = GetXMLPlain(writerXmlFile, debuglog);
+                                    Logger.Write(debuglog, "backupdoc xml @" + writerXmlFile, 0);
                                     RemoteObj.saveXMLPlain(document, RemoteObj.getDataPath() + sqlservername.ToUpper() + "\\XMLDoc\\reserve\\" + sqlservername + "_writer_" + vcdbatimestamp + ".xml");
 
-                                    if (System.IO.File.Exists(registryKeyFilter1)) {
-                                        System.IO.File.Delete(registryKeyFilter1);
+                                    if (System.IO.File.Exists(snapshotinfoFile)) {
+                                        System.IO.File.Delete(snapshotinfoFile);
                                     }
 
-                                    if (System.IO.File.Exists(registryKeyFilter2)) {
-                                        System.IO.File.Delete(registryKeyFilter2);
+                                    if (System.IO.File.Exists(timestampXmlFile)) {
+                                        System.IO.File.Delete(timestampXmlFile);
                                     }
 
-                                    if (System.IO.File.Exists(registryKeyFilter3)) {
-                                        System.IO.File.Delete(registryKeyFilter3);
+                                    if (System.IO.File.Exists(writerXmlFile)) {
+                                        System.IO.File.Delete(writerXmlFile);
                                     }
 
                                     // The secondary host runs remoterun in the background with
@@ -1748,8 +1748,8 @@ static int Main(string[] args)
                                     // remote job was started.
                                     SetRCOn(debuglog, sqlservername, instance, database, vcdbatimestamp);
                                     if (nonotify == false) {
-                                        string value41 = passcode + " notify rcip";
-                                        exec("vcdba_sqlcli.exe", value41, debuglog);
+                                        string notifyArgs = passcode + " notify rcip";
+                                        exec("vcdba_sqlcli.exe", notifyArgs, debuglog);
                                     }
                                 }
                                 catch (Exception e)
@@ -1758,7 +1758,7 @@ static int Main(string[] args)
                                     if (e.ToString ().Contains("protocol violation") || e.ToString ().Contains("System.Net.Sockets.SocketException")){
                                         Console.WriteLine ("-You have invalid protocol setting or the agent is not started. \nMake sure all the hosts using the same port and protocol. Then restart the service to resolve this issue.");
                                     }
-                                    Logger.Write(debuglog, "Cannot connect to the " + KeyFilePath, 1);
+                                    Logger.Write(debuglog, "Cannot connect to the " + objectUrl, 1);
                                     Obj.close();
                                     return 1;
                                 }
@@ -1836,19 +1836,19 @@ static int Main(string[] args)
                     Logger.Write(debuglog, Obj.Execute("vcdba_sqlcli.exe", cleanall), 0);
                     if (Obj.getexit() == 0)
                     {
-                        string registryKeyFilter1 = "";
-                        registryKeyFilter1 = Obj.getDataPath();
-                        registryKeyFilter1 = registryKeyFilter1 + sqlservername + "\\" + sqlservername + "_" + registryKeyFilter;
+                        string repositoryFile = "";
+                        repositoryFile = Obj.getDataPath();
+                        repositoryFile = repositoryFile + sqlservername + "\\" + sqlservername + "_" + repositoryFileName;
                         string document = "";
-                        Logger.Write(debuglog, "reading repository from: " + registryKeyFilter1, 0);
-                        if (!System.IO.File.Exists(registryKeyFilter1))
+                        Logger.Write(debuglog, "reading repository from: " + repositoryFile, 0);
+                        if (!System.IO.File.Exists(repositoryFile))
                         {
                             Logger.Write(debuglog, "Can not retrieve the snapshot information from the repository", 0);
                             Obj.close();
                             return 1;
                         }
                         Logger.Write(debuglog, "Before Obj.GetXMLPlain...", 0);
-                        document=Obj.GetXMLPlain(registryKeyFilter1);
+                        document=Obj.GetXMLPlain(repositoryFile);
                         Logger.Write(debuglog, "After Obj.GetXMLPlain...", 0);
                         Logger.Write(debuglog, "It gets to here...", 0);
                         if (document==null) {
@@ -2050,14 +2050,14 @@ static int Main(string[] args)
                                     return 1;
                                 }
                                 if (!mounted.Equals(sqlservername.ToUpper())){
-                                    string writerxml1 = "";
+                                    string snapshotinfoxml = "";
                                     string backupxmlpath = "";
                                     backupxml = "";
-                                    writerxml1 = vcdbatimestamp + "_snapshotinfo.xml";
+                                    snapshotinfoxml = vcdbatimestamp + "_snapshotinfo.xml";
                                     backupxmlpath = sqlservername+"_"+vcdbatimestamp+".xml"; //non-RC case.
 
-                                    if (!System.IO.File.Exists(DataFilePath + "reserve\\" + writerxml1)){
-                                        Logger.Write(debuglog,"Snapshotinfo file cannot be found: "+DataFilePath+"reserve\\"+writerxml1+"\n",1);
+                                    if (!System.IO.File.Exists(DataFilePath + "reserve\\" + snapshotinfoxml)){
+                                        Logger.Write(debuglog,"Snapshotinfo file cannot be found: "+DataFilePath+"reserve\\"+snapshotinfoxml+"\n",1);
                                         Obj.close();
                                         return 1;
                                     }
@@ -2067,10 +2067,10 @@ static int Main(string[] args)
                                         return 1;
                                     }
                                     Obj.verifyDir(Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\");
-                                    backupxml = GetXMLPlain(DataFilePath + "reserve\\" + writerxml1, debuglog);
-                                    Logger.Write(debuglog, "snapshotinfo xml @" + DataFilePath + "reserve\\" + writerxml1, 0);
-                                    Logger.Write(debuglog, "snapshotinfo xml will locate @" + Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml1, 0);
-                                    Obj.saveXMLPlain(backupxml, Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml1);
+                                    backupxml = GetXMLPlain(DataFilePath + "reserve\\" + snapshotinfoxml, debuglog);
+                                    Logger.Write(debuglog, "snapshotinfo xml @" + DataFilePath + "reserve\\" + snapshotinfoxml, 0);
+                                    Logger.Write(debuglog, "snapshotinfo xml will locate @" + Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + snapshotinfoxml, 0);
+                                    Obj.saveXMLPlain(backupxml, Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + snapshotinfoxml);
 
                                     backupxml = GetXMLPlain(DataFilePath + "reserve\\" + backupxmlpath, debuglog);
                                     Logger.Write(debuglog, "backupdoc xml @" + DataFilePath + "reserve\\" + backupxmlpath, 0);
@@ -2080,14 +2080,14 @@ static int Main(string[] args)
                                 args_full = passcode + " " + rmdebug + " restore -snap -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -d \"" + database + "\" -rw";
                             }else{
                                 if (!mounted.Equals(sqlservername.ToUpper())){
-                                    string writerxml1 = "";
+                                    string snapshotinfoxml = "";
                                     string backupxmlpath = "";
                                     backupxml = "";
-                                    writerxml1 = vcdbatimestamp + "_snapshotinfo.xml";
+                                    snapshotinfoxml = vcdbatimestamp + "_snapshotinfo.xml";
                                     backupxmlpath = sqlservername+"_"+ vcdbatimestamp+".xml"; //non-RC case.
 
-                                    if (!System.IO.File.Exists(DataFilePath + "reserve\\" + writerxml1)){
-                                        Logger.Write(debuglog,"Snapshotinfo file cannot be found: "+DataFilePath+"reserve\\"+writerxml1+"\n",1);
+                                    if (!System.IO.File.Exists(DataFilePath + "reserve\\" + snapshotinfoxml)){
+                                        Logger.Write(debuglog,"Snapshotinfo file cannot be found: "+DataFilePath+"reserve\\"+snapshotinfoxml+"\n",1);
                                         Obj.close();
                                         return 1;
                                     }
@@ -2097,10 +2097,10 @@ static int Main(string[] args)
                                         return 1;
                                     }
                                     Obj.verifyDir(Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\");
-                                    backupxml = GetXMLPlain(DataFilePath + "reserve\\" + writerxml1, debuglog);
-                                    Logger.Write(debuglog, "snapshotinfo xml @" + DataFilePath + "reserve\\" + writerxml1, 0);
-                                    Logger.Write(debuglog, "snapshotinfo xml will locate @" + Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml1, 0);
-                                    Obj.saveXMLPlain(backupxml, Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml1);
+                                    backupxml = GetXMLPlain(DataFilePath + "reserve\\" + snapshotinfoxml, debuglog);
+                                    Logger.Write(debuglog, "snapshotinfo xml @" + DataFilePath + "reserve\\" + snapshotinfoxml, 0);
+                                    Logger.Write(debuglog, "snapshotinfo xml will locate @" + Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + snapshotinfoxml, 0);
+                                    Obj.saveXMLPlain(backupxml, Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + snapshotinfoxml);
 
                                     backupxml = GetXMLPlain(DataFilePath + "reserve\\" + backupxmlpath, debuglog);
                                     Logger.Write(debuglog, "backupdoc xml @" + DataFilePath + "reserve\\" + backupxmlpath, 0);
@@ -2132,20 +2132,20 @@ static int Main(string[] args)
                             Logger.Write(debuglog, "writer document xml will locate @" + Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml, 0);
                             Obj.saveXMLPlain(backupxml, Obj.getDataPath()+sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml);
 
-                            string hardArray = "";
+                            string serviceName = "";
                             Logger.Write(debuglog, "Alex: Volume Restore...\n", 0);
                             Logger.Write(debuglog, "Let's pull for SQL Service(s) status.\n", 0);
                             Logger.Write(debuglog, "Checking Service...\n", 0);
                             if(nodefinstance==true){
-                                hardArray = "MSSQLSERVER";
+                                serviceName = "MSSQLSERVER";
                             }else{
-                                hardArray = "MSSQL$" + instance;
+                                serviceName = "MSSQL$" + instance;
                             }
-                            Logger.Write(debuglog, rmdebug + " check -s \"" + mountservername + "\" -S " + hardArray, 0);
-                            string device = passcode + " " + rmdebug + " check -s \"" + mountservername + "\" -S " + hardArray;
+                            Logger.Write(debuglog, rmdebug + " check -s \"" + mountservername + "\" -S " + serviceName, 0);
+                            string checkArgs = passcode + " " + rmdebug + " check -s \"" + mountservername + "\" -S " + serviceName;
                             // When the check of the SQL service fails, the service is taken as
                             // already down, and the restore is told to skip service handling.
-                            exec("vcdba_sqlcli.exe", device, debuglog);
+                            exec("vcdba_sqlcli.exe", checkArgs, debuglog);
                             if (exitcode != 0){
                                 Logger.Write(debuglog, "\nSQL Service is already DOWN...\n", 0);
                                 args_full = args_full + " -VolumeRestoreBypassServiceWork";
@@ -2165,18 +2165,18 @@ static int Main(string[] args)
                                 // offline first. When the service check succeeds, the service is
                                 // up and the run stops.
                                 if(div_host_name== true){
-                                    string servstat2000;
+                                    string serviceName;
                                     Logger.Write(debuglog,"Instance Filecopy Restore in Cluster...\n",0);
                                     Logger.Write(debuglog,"We need to pull for MSSQL Service(s) status and force user to take service resource(s) offline manually before continuing...\n",0);
                                     Logger.Write(debuglog,"Checking Service...\n",0);
                                     if(nodefinstance==true){
-                                        servstat2000="MSSQLSERVER";
+                                        serviceName="MSSQLSERVER";
                                     }else{
-                                        servstat2000="MSSQL$"+instance;
+                                        serviceName="MSSQL$"+instance;
                                     }
-                                    Logger.Write(debuglog,rmdebug+" check -s \""+mountservername+"\" -S "+servstat2000,0);
-                                    string tempservstat2000 = passcode + " " + rmdebug + " check -s \"" + mountservername + "\" -S " + servstat2000;
-                                    exec("vcdba_sqlcli.exe",tempservstat2000, debuglog);
+                                    Logger.Write(debuglog,rmdebug+" check -s \""+mountservername+"\" -S "+serviceName,0);
+                                    string checkArgs = passcode + " " + rmdebug + " check -s \"" + mountservername + "\" -S " + serviceName;
+                                    exec("vcdba_sqlcli.exe",checkArgs, debuglog);
                                     if (exitcode != 0){
                                         Logger.Write(debuglog,"\nSQL Service is DOWN...\n",0);
                                         Logger.Write(debuglog,"\nWe are good to go...\n",0);
@@ -2215,8 +2215,8 @@ static int Main(string[] args)
                             {
                                 Logger.Write(debuglog, "Virtual Copy is not mounted yet", 0);
                                 Logger.Write(debuglog, "- Restore Virtual Copy '" + vcdbatimestamp + "' to '" + database + "' ...\n\n", 1);
-                                string simulate = passcode + " " + rmdebug + " mount -t " + vcdbatimestamp + " -s \"" + sqlservername + "\" -ts \"" + mountservername + "\"";
-                                if (Mount(Obj,vcdbatimestamp, sqlservername, mountservername, mountpoint, database, instance, passcode, DataFilePath, simulate, debuglog, Querying, distributed, nonotify) == 0)
+                                string mountArgs = passcode + " " + rmdebug + " mount -t " + vcdbatimestamp + " -s \"" + sqlservername + "\" -ts \"" + mountservername + "\"";
+                                if (Mount(Obj,vcdbatimestamp, sqlservername, mountservername, mountpoint, database, instance, passcode, DataFilePath, mountArgs, debuglog, Querying, distributed, nonotify) == 0)
                                 {
                                     Logger.Write(debuglog,"\n\n Performing restore. Please wait...\n\n",1);
                                     string writerxml = sqlservername.ToUpper() + "_writer_" + vcdbatimestamp + ".xml";
@@ -2276,9 +2276,9 @@ static int Main(string[] args)
                                     Obj.close();
                                     return 1;
                                 }
-                                string device4 = passcode + " " + rmdebug + " unmount -t " + vcdbatimestamp + " -s \"" + sqlservername + "\"";
+                                string unmountArgs = passcode + " " + rmdebug + " unmount -t " + vcdbatimestamp + " -s \"" + sqlservername + "\"";
 
-                                if (UnMount(Obj, vcdbatimestamp, sqlservername, mountservername, database, instance, passcode, device4, debuglog, Querying, false, nonotify)!=0){
+                                if (UnMount(Obj, vcdbatimestamp, sqlservername, mountservername, database, instance, passcode, unmountArgs, debuglog, Querying, false, nonotify)!=0){
                                     Logger.Write(debuglog,"Error after UnMount...",0);
                                     Obj.close();
                                     return Obj.getexit();
@@ -2379,33 +2379,33 @@ static int Main(string[] args)
                         // Media restore copies the NBU repository file to the agent and forwards
                         // the restore with -M.
                         if (brmreturn != null){
-                            string registryKeyFilter1 = "";
-                            registryKeyFilter1 = sqlservername.ToUpper() + "_SQLNBUBackupRepository.xml";
+                            string nbuRepositoryFileName = "";
+                            nbuRepositoryFileName = sqlservername.ToUpper() + "_SQLNBUBackupRepository.xml";
                             DataFilePath = DataFilePath + sqlservername.ToUpper() + "\\";
-                            if(!System.IO.File.Exists(DataFilePath + registryKeyFilter1)){
+                            if(!System.IO.File.Exists(DataFilePath + nbuRepositoryFileName)){
                                 Logger.Write(debuglog,"NBU repository file cannot be found: "+DataFilePath + sqlservername.ToUpper()+"\n",1);
                                 Obj.close();
                                 return 1;
                             }
                         
                             Obj.verifyDir(Obj.getDataPath()+sqlservername.ToUpper());
-                            string document = GetXMLPlain(DataFilePath + registryKeyFilter1, debuglog);
+                            string document = GetXMLPlain(DataFilePath + nbuRepositoryFileName, debuglog);
                             Logger.Write(debuglog, "NBU repository document xml @" + DataFilePath, 0);
-                            Logger.Write(debuglog, "NBU repository document xml will locate @" + Obj.getDataPath() + "\\" + sqlservername.ToUpper()+ registryKeyFilter1, 0);
-                            Obj.saveXMLPlain(document, Obj.getDataPath()+ sqlservername.ToUpper() + "\\" + registryKeyFilter1);
+                            Logger.Write(debuglog, "NBU repository document xml will locate @" + Obj.getDataPath() + "\\" + sqlservername.ToUpper()+ nbuRepositoryFileName, 0);
+                            Obj.saveXMLPlain(document, Obj.getDataPath()+ sqlservername.ToUpper() + "\\" + nbuRepositoryFileName);
                             
-                            string device4="";
-                            device4 = passcode + " " + rmdebug + " restore -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -d \"" + database + "\" -M \""+NBUbrm_server+"\"";
+                            string restoreArgs="";
+                            restoreArgs = passcode + " " + rmdebug + " restore -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -d \"" + database + "\" -M \""+NBUbrm_server+"\"";
                         
                             if (utility != "") {
-                                device4 = device4 + " -a \"" + utility + "\"";
+                                restoreArgs = restoreArgs + " -a \"" + utility + "\"";
                             }
 
                             if (!instance.Equals("") && string.Compare(instance, "(local)", true)!=0) {
-                                device4 = device4 + " -i \"" + instance + "\"";
+                                restoreArgs = restoreArgs + " -i \"" + instance + "\"";
                             }
                         
-                            Logger.Write(debuglog, Obj.Execute("vcdba_sqlcli.exe",device4) + "\n", 1);
+                            Logger.Write(debuglog, Obj.Execute("vcdba_sqlcli.exe",restoreArgs) + "\n", 1);
                             if (Obj.getexit() != 0)
                             {
                                 Obj.close();
@@ -2425,15 +2425,15 @@ static int Main(string[] args)
                 {
                     // bpstart sets the status of this timestamp's Status subkey to "Started". An
                     // existing key is deleted and recreated.
-                    RegistryKey StatusV1_3 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status", true);
-                    if(StatusV1_3==null){
+                    RegistryKey statusKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status", true);
+                    if(statusKey==null){
                         Logger.Write(debuglog,"Create all the Backup registry infomation",0);
-                        StatusV1_3 = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status");
-                        StatusV1_3.SetValue("status","Started");
+                        statusKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status");
+                        statusKey.SetValue("status","Started");
                     }else{
                         Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status");
-                        StatusV1_3 = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status");
-                        StatusV1_3.SetValue("status","Started");
+                        statusKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + sqlservername.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + vcdbatimestamp + "\\Status");
+                        statusKey.SetValue("status","Started");
                     }
                     return 0;
                 }
@@ -2466,14 +2466,14 @@ static int Main(string[] args)
                     }
                     
                     string writerxml="";
-                    string detect_two="";
+                    string repositoryDocName="";
                     string out_xml="";
                     string backupxml="";
                     string Query_back="";
                     string reserved="";
                     string includes="";
-                    string create1="";
-                    string detect_one="";
+                    string createArgs="";
+                    string repositoryPath="";
                     bool createVCSet = false;
                     bool mountstatus = false;
 
@@ -2505,18 +2505,18 @@ static int Main(string[] args)
                         // With a given -t, the repository record decides whether the copy is
                         // instance- or database-level. That must agree with whether -d was given.
                         if (vcdbatimestamp.Equals("") == false){
-                            detect_one = "";
-                            detect_one = Obj.getDataPath();
-                            detect_one = detect_one + sqlservername + "\\" + sqlservername + "_" + registryKeyFilter;
+                            repositoryPath = "";
+                            repositoryPath = Obj.getDataPath();
+                            repositoryPath = repositoryPath + sqlservername + "\\" + sqlservername + "_" + repositoryFileName;
 
                             string xmlfile="";
-                            Logger.Write(debuglog, "reading repository from: " + detect_one, 0);
-                            if (!System.IO.File.Exists(detect_one)){
+                            Logger.Write(debuglog, "reading repository from: " + repositoryPath, 0);
+                            if (!System.IO.File.Exists(repositoryPath)){
                                 Logger.Write(debuglog, "Repository is missing...", 1);
                                 Obj.close();
                                 return 1;
                             }
-                            xmlfile = Obj.GetXMLPlain(detect_one);
+                            xmlfile = Obj.GetXMLPlain(repositoryPath);
                         
                             string VC_type="";
                             VC_type = GetVCType(xmlfile, sqlservername, nodefinstance, instance,vcdbatimestamp,debuglog);
@@ -2552,18 +2552,18 @@ static int Main(string[] args)
                         if(vcdbatimestamp.Equals("")==true && NBUbrm_server.Equals("")==false)
                         {       
                             createVCSet = true;
-                            create1 = rmdebug + " create bp ";
+                            createArgs = rmdebug + " create bp ";
                             if(database.Equals("")==false){
-                                create1 = create1 + "-s \"" + sqlservername + "\"" + " -d \"" + database+"\"";
+                                createArgs = createArgs + "-s \"" + sqlservername + "\"" + " -d \"" + database+"\"";
                             }else{
-                                create1 = create1 + "-s \"" + sqlservername + "\"";
+                                createArgs = createArgs + "-s \"" + sqlservername + "\"";
                             }
                             if (!instance.Equals("") && string.Compare(instance, "(local)", true)!=0) {
-                                create1 = create1 + " -i \"" + instance + "\"";
+                                createArgs = createArgs + " -i \"" + instance + "\"";
                             }
 
-                            Logger.Write(debuglog,"arguments:"+create1,0);
-                            Logger.Write(debuglog,exec("rmsql",create1, debuglog),1);
+                            Logger.Write(debuglog,"arguments:"+createArgs,0);
+                            Logger.Write(debuglog,exec("rmsql",createArgs, debuglog),1);
                             if(exitcode!=0){
                                 Logger.Write(debuglog,"Error during create Virtual Copy\n",1);
                                 Obj.close();
@@ -2617,22 +2617,22 @@ static int Main(string[] args)
                                     Logger.Write(debuglog, Obj.Execute("vcdba_sqlcli.exe", cleanall), 0);
                                     if (Obj.getexit() == 0)
                                     {
-                                        string registryKeyFilter1 = "";
-                                        registryKeyFilter1 = Obj.getDataPath();
+                                        string repositoryFile = "";
+                                        repositoryFile = Obj.getDataPath();
 
-                                        registryKeyFilter1 = registryKeyFilter1 + sqlservername + "\\" + sqlservername + "_" + registryKeyFilter;
-                                        string xml1 = "";
-                                        Logger.Write(debuglog, "reading repository from: " + registryKeyFilter1, 0);
-                                        if (!System.IO.File.Exists(registryKeyFilter1))
+                                        repositoryFile = repositoryFile + sqlservername + "\\" + sqlservername + "_" + repositoryFileName;
+                                        string repositoryXml = "";
+                                        Logger.Write(debuglog, "reading repository from: " + repositoryFile, 0);
+                                        if (!System.IO.File.Exists(repositoryFile))
                                         {
                                             Logger.Write(debuglog, "Can not retrieve the snapshot information from the repository", 0);
                                             Obj.close();
                                             return 1;
                                         }
-                                        xml1 = Obj.GetXMLPlain(registryKeyFilter1);
-                                        if (!xml1.Equals(""))
+                                        repositoryXml = Obj.GetXMLPlain(repositoryFile);
+                                        if (!repositoryXml.Equals(""))
                                         {
-                                            localcleanup(xml1, vcdbatimestamp, sqlservername, database, nodefinstance, instance, debuglog, vcdbaUtilsWrapper);
+                                            localcleanup(repositoryXml, vcdbatimestamp, sqlservername, database, nodefinstance, instance, debuglog, vcdbaUtilsWrapper);
                                         }
                                         else
                                         {
@@ -2673,13 +2673,13 @@ static int Main(string[] args)
                             // The repository file name depends on the distributed flag and must
                             // match the layout the agent wrote.
                             if(distributed==false){
-                                detect_two = sqlservername.ToUpper() + "_SQLServerRepository.xml";
+                                repositoryDocName = sqlservername.ToUpper() + "_SQLServerRepository.xml";
                             }else{
-                                detect_two = sqlservername.ToUpper() + "_RCSQLServerRepository.xml";
+                                repositoryDocName = sqlservername.ToUpper() + "_RCSQLServerRepository.xml";
                             }
 					    
-                            if (!System.IO.File.Exists(DataFilePath + "\\" + detect_two)){
-                                Logger.Write(debuglog,"SQL Server repository document cannot be found: "+DataFilePath+"\\"+detect_two+"\n",1);
+                            if (!System.IO.File.Exists(DataFilePath + "\\" + repositoryDocName)){
+                                Logger.Write(debuglog,"SQL Server repository document cannot be found: "+DataFilePath+"\\"+repositoryDocName+"\n",1);
                                 Obj.close();
                                 return 1;
                             }
@@ -2693,10 +2693,10 @@ static int Main(string[] args)
                             Logger.Write(debuglog, "writer document xml will locate @" + Obj.getDataPath()+ sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml, 0);
                             Obj.saveXMLPlain(backupxml, Obj.getDataPath() + sqlservername.ToUpper() + "\\XMLDoc\\" + writerxml);
 
-                            backupxml = GetXMLPlain(DataFilePath + "\\" + detect_two, debuglog);
+                            backupxml = GetXMLPlain(DataFilePath + "\\" + repositoryDocName, debuglog);
                             Logger.Write(debuglog, "SQL Server Repository document xml @" + DataFilePath , 0);
-                            Logger.Write(debuglog, "SQL Server Repository document xml will locate @" + Obj.getDataPath() + sqlservername.ToUpper() + "\\" + detect_two, 0);
-                            Obj.saveXMLPlain(backupxml, Obj.getDataPath() +  sqlservername.ToUpper() + "\\" + detect_two);
+                            Logger.Write(debuglog, "SQL Server Repository document xml will locate @" + Obj.getDataPath() + sqlservername.ToUpper() + "\\" + repositoryDocName, 0);
+                            Obj.saveXMLPlain(backupxml, Obj.getDataPath() +  sqlservername.ToUpper() + "\\" + repositoryDocName);
 					
                             RegistryKey BackupStatus = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + sqlservername.ToUpper());
                             if (BackupStatus == null)
@@ -2787,18 +2787,18 @@ static int Main(string[] args)
                             Logger.Write(debuglog, "bpstart_notify.bat will locate @" + Obj.getDataPath()+ sqlservername.ToUpper() + "\\bpstart_notify.bat" , 0);
                             Obj.saveXMLPlain(backupxml, Obj.getDataPath() + sqlservername.ToUpper() + "\\bpstart_notify.bat");
 
-                            string fake_bat="";
+                            string backupArgs="";
                             if (database.Equals("")==false){
-                                fake_bat=passcode+" "+rmdebug+" backup -s \"" + sqlservername + "\" -d \"" + database + "\" -t " + vcdbatimestamp + " -M \"" + NBUbrm_server + "\" -p \"" + NBUpolicy + "\" -u \"" + NBUschedule +"\"";
+                                backupArgs=passcode+" "+rmdebug+" backup -s \"" + sqlservername + "\" -d \"" + database + "\" -t " + vcdbatimestamp + " -M \"" + NBUbrm_server + "\" -p \"" + NBUpolicy + "\" -u \"" + NBUschedule +"\"";
                             }else{
-                                fake_bat=passcode+" "+rmdebug+" backup -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -M \"" + NBUbrm_server + "\" -p \"" + NBUpolicy + "\" -u \"" + NBUschedule +"\"";
+                                backupArgs=passcode+" "+rmdebug+" backup -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -M \"" + NBUbrm_server + "\" -p \"" + NBUpolicy + "\" -u \"" + NBUschedule +"\"";
                             }
 
                             if (!instance.Equals("") && string.Compare(instance, "(local)", true)!=0) {
-                                fake_bat = fake_bat + " -i " + instance;
+                                backupArgs = backupArgs + " -i " + instance;
                             }
-                            Logger.Write(debuglog,fake_bat.Replace(passcode, "XXXX"), 0);
-                            Logger.Write(debuglog, Obj.Execute("vcdba_sqlcli.exe",fake_bat) + "\n", 1);
+                            Logger.Write(debuglog,backupArgs.Replace(passcode, "XXXX"), 0);
+                            Logger.Write(debuglog, Obj.Execute("vcdba_sqlcli.exe",backupArgs) + "\n", 1);
                             // When the backup fails, everything is cleaned up and postbackup is
                             // run locally, so the delete task still gets its output.
                             if (Obj.getexit() != 0)
@@ -2875,18 +2875,18 @@ static int Main(string[] args)
                     // local form runs the backup cleanup.
                     if (remote==true) {
                         Logger.Write(debuglog, "<<Remote Postbackup function called>>", 0);
-                        string device4 = "";
+                        string postbackupArgs = "";
                         if(!database.Equals("")){
-                            device4 =  "postbackup -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -ts \""+System.Net.Dns.GetHostName().ToUpper()+"\" -d \"" + database +"\"";
+                            postbackupArgs =  "postbackup -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -ts \""+System.Net.Dns.GetHostName().ToUpper()+"\" -d \"" + database +"\"";
                         }else{
-                            device4 =  "postbackup -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -ts \""+System.Net.Dns.GetHostName().ToUpper()+"\"";
+                            postbackupArgs =  "postbackup -s \"" + sqlservername + "\" -t " + vcdbatimestamp + " -ts \""+System.Net.Dns.GetHostName().ToUpper()+"\"";
                         }
 
                         if (!instance.Equals("")&& string.Compare(instance, "(local)", true)!=0) {
-                            device4 = device4 + " -i " + instance;
+                            postbackupArgs = postbackupArgs + " -i " + instance;
                         }
-                        Logger.Write(debuglog, device4 + "\n", 1);
-                        Obj.Execute("rmsql.exe", device4);
+                        Logger.Write(debuglog, postbackupArgs + "\n", 1);
+                        Obj.Execute("rmsql.exe", postbackupArgs);
                     }else{
                         if(backupcleanup(Obj, rmdebug, vcdbatimestamp, sqlservername, mountservername, database, instance, passcode, debuglog, Querying, distributed, nonotify)!=0){
                             Logger.Write(debuglog,"Error at cleanup the backup " + vcdbatimestamp + "\n", 1);
@@ -2894,8 +2894,8 @@ static int Main(string[] args)
                             return 1;
                         }
                         if (nonotify == false) {
-                            string device = passcode + " notify backup";
-                            exec("vcdba_sqlcli.exe", device, debuglog);
+                            string notifyArgs = passcode + " notify backup";
+                            exec("vcdba_sqlcli.exe", notifyArgs, debuglog);
                         }
                     }
                     Obj.close();
@@ -2963,8 +2963,8 @@ static int Main(string[] args)
                         foreach (DataRow row in table.Rows) {
                             Console.WriteLine("<<" + row["Name"] + ">>");
                             count++;
-                            string test = (string)row["Name"];
-                            Logger.Write(debuglog, "New: "+sqlservername+" Found: "+test, 0);
+                            string foundName = (string)row["Name"];
+                            Logger.Write(debuglog, "New: "+sqlservername+" Found: "+foundName, 0);
                         }
                     }
                     if (loc == true) {
@@ -2988,19 +2988,19 @@ static int Main(string[] args)
                                 Logger.Write(debuglog,"The combination of -rc and -t arguments is not supported.\n", 1);
                                 return 1;
                             }
-                            KeyFilePath1 = protocol + "://" + backuphost + ":" + portno + "/";
+                            agentUrl = protocol + "://" + backuphost + ":" + portno + "/";
                             Logger.Write(debuglog, "Server is:" + sqlservername + " Target is:" + backuphost, 0);
-                            KeyFilePath =  KeyFilePath1 + "RCObject";
+                            objectUrl =  agentUrl + "RCObject";
                             Logger.Write(debuglog, "Target Server " +backuphost, 0);
                             try{
-                                version1 = OpenHostBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
+                                versionKey = OpenHostBaseKey(RegistryHive.LocalMachine, backuphost).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
                             }catch(Exception e){
                                 Logger.Write(debuglog,e.ToString(), 0);
                                 Logger.Write(debuglog, "\nNetwork path for target server '" + backuphost + "' was not found.\n", 1);
                                 Obj.close();
                                 return 1;
                             }
-                            tempVersion = version1.GetValue("Version").ToString();
+                            tempVersion = versionKey.GetValue("Version").ToString();
 
                             if (!tempVersion.Equals(Version))
                             {
@@ -3009,18 +3009,18 @@ static int Main(string[] args)
                             }
 
                             try{
-                                WellKnownClientTypeEntry entry4 = new WellKnownClientTypeEntry(typeof(RCObject),KeyFilePath);
+                                WellKnownClientTypeEntry entry4 = new WellKnownClientTypeEntry(typeof(RCObject),objectUrl);
                                 RemotingConfiguration.RegisterWellKnownClientType(entry4);
 
-                                Logger.Write(debuglog, "SQLObj:" + KeyFilePath, 0);
+                                Logger.Write(debuglog, "SQLObj:" + objectUrl, 0);
                                 RCObject RemObj1 = new RCObject();
-                                string registryKeyFilter1 = "";
-                                registryKeyFilter1 = RemObj1.getDataPath();
+                                string repositoryFile = "";
+                                repositoryFile = RemObj1.getDataPath();
 						
-                                registryKeyFilter1 = registryKeyFilter1 + sqlservername + "\\" + sqlservername + "_" + registryKeyFilter;
+                                repositoryFile = repositoryFile + sqlservername + "\\" + sqlservername + "_" + repositoryFileName;
 		    
                                 string content = "";
-                                content = RemObj1.GetXMLPlain(registryKeyFilter1);
+                                content = RemObj1.GetXMLPlain(repositoryFile);
                                 Logger.Write(debuglog, "content: " + content + "\n", 0);
                                 if (content != "")
                                 {
@@ -3037,25 +3037,25 @@ static int Main(string[] args)
                                 if (e.ToString ().Contains("protocol violation") || e.ToString ().Contains("System.Net.Sockets.SocketException")){
                                     Console.WriteLine ("-You have invalid protocol setting or the agent is not started. \nMake sure all the hosts using the same port and protocol. Then restart the service to resolve this issue.");
                                 }
-                                Logger.Write(debuglog, "Cannot connect to the " + KeyFilePath, 1);
+                                Logger.Write(debuglog, "Cannot connect to the " + objectUrl, 1);
                                 Obj.close();
                                 return 1;
                             }
                             Obj.close();
                         }else{
-                            string registryKeyFilter1 = "";
-                            registryKeyFilter1 = Obj.getDataPath();
+                            string repositoryFile = "";
+                            repositoryFile = Obj.getDataPath();
 	                
-                            registryKeyFilter1 = registryKeyFilter1 + sqlservername + "\\" + sqlservername + "_" + registryKeyFilter;
+                            repositoryFile = repositoryFile + sqlservername + "\\" + sqlservername + "_" + repositoryFileName;
                             string content = "";
-                            Logger.Write(debuglog, "reading repository from: " + registryKeyFilter1, 0);
-                            if (!System.IO.File.Exists(registryKeyFilter1))
+                            Logger.Write(debuglog, "reading repository from: " + repositoryFile, 0);
+                            if (!System.IO.File.Exists(repositoryFile))
                             {
                                 Logger.Write(debuglog, "No Virtual Copies found", 1);
                                 Obj.close();
                                 return 1;
                             }
-                            content = Obj.GetXMLPlain(registryKeyFilter1);
+                            content = Obj.GetXMLPlain(repositoryFile);
                             Logger.Write(debuglog, "content: " + content + "\n", 0);
                         
                             if (content != "")
@@ -3076,13 +3076,13 @@ static int Main(string[] args)
                     }
                     if(remoteresp==true){
                         Logger.Write(debuglog,"<<REMOTERUN>>\n",1);
-                        KeyFilePath1 = protocol + "://" + replicahostname + ":" + portno + "/";
+                        agentUrl = protocol + "://" + replicahostname + ":" + portno + "/";
                         Logger.Write(debuglog, "Server is:" + sqlservername + " Target is:" + replicahostname, 0);
-                        KeyFilePath=KeyFilePath1+"RCObject";
-                        WellKnownClientTypeEntry entry4 = new WellKnownClientTypeEntry(typeof(RCObject),KeyFilePath);
+                        objectUrl=agentUrl+"RCObject";
+                        WellKnownClientTypeEntry entry4 = new WellKnownClientTypeEntry(typeof(RCObject),objectUrl);
                         RemotingConfiguration.RegisterWellKnownClientType(entry4);
 
-                        Logger.Write(debuglog, "RCObject:" + KeyFilePath, 0);
+                        Logger.Write(debuglog, "RCObject:" + objectUrl, 0);
                         RCObject RemObj = new RCObject();
 
                         ArrayList resident_obj = new ArrayList();
@@ -3118,10 +3118,10 @@ static int Main(string[] args)
                                 {
                                     Logger.Write(debuglog, "<<vvlist>> : " + (string)resident_obj[j], 1);
                                     Logger.Write(debuglog, "output : " + o.ToString(), 1);
-                                    string device6="";
+                                    string showvvCommand="";
                                     string VVname="";
-                                    device6="showvv -d "+(string)resident_obj[j];
-                                    vcdbaUtilsWrapper.ExecCmd2(0, device6, o, e, "", "", ref exitCode);
+                                    showvvCommand="showvv -d "+(string)resident_obj[j];
+                                    vcdbaUtilsWrapper.ExecCmd2(0, showvvCommand, o, e, "", "", ref exitCode);
                                     VVname=o.ToString();
                                     Logger.Write(debuglog,VVname,0);
                                     string datestamp="";
@@ -3208,14 +3208,14 @@ static int Main(string[] args)
                                     }
                                     //Check total No of VC
                                     if (currentRE+1 > noVC && VC_to_remove.Equals("true")){
-                                        string obsolete="";
-                                        obsolete = passcode + " remove -s \"" + sqlservername + "\" -d \"" + database + "\" -t "+timestampremove;
+                                        string removeArgs="";
+                                        removeArgs = passcode + " remove -s \"" + sqlservername + "\" -d \"" + database + "\" -t "+timestampremove;
                                         if (!instance.Equals("")&& string.Compare(instance, "(local)", true)!=0){
-                                            obsolete = obsolete + " -i \"" + instance + "\"";
+                                            removeArgs = removeArgs + " -i \"" + instance + "\"";
                                         }
                                         Logger.Write(debuglog, "The total number of virtual copy is exceed the policy no [" + noVC + "]" + "\n\nThe oldest virtual copy will be removed\n",1);
 
-                                        if (RemoveClean(Obj, timestampremove,sqlservername, mountservername, database, instance, passcode, obsolete,debuglog, Querying, true, true, nonotify)==0){
+                                        if (RemoveClean(Obj, timestampremove,sqlservername, mountservername, database, instance, passcode, removeArgs,debuglog, Querying, true, true, nonotify)==0){
                                             Obj.close();
                                         }else{
                                             Logger.Write(debuglog,"- Failed to remove the '" + timestampremove + "'",1);
@@ -3238,12 +3238,12 @@ static int Main(string[] args)
                                         vcdbaUtilsWrapper.ExecCmd2(0, str, o, e, "", "", ref exitCode);
                                         if (exitCode != 0) {
                                             //remove the RO that already exist
-                                            for(int i22=0;i22<j;i22++){
-                                                str = "Tpd::rtpd {removevv "+(string)vc_host_list[i22]+"}";
+                                            for(int created=0;created<j;created++){
+                                                str = "Tpd::rtpd {removevv "+(string)vc_host_list[created]+"}";
                                                 Logger.Write(debuglog, "COMMAND:" + str, 0);
                                                 vcdbaUtilsWrapper.ExecCmd2(0, str, o, e, "", "", ref exitCode);
                                                 if (exitCode != 0) { 
-                                                    Logger.Write(debuglog, "Problem at removing "+(string)vc_host_list[i22], 0); 
+                                                    Logger.Write(debuglog, "Problem at removing "+(string)vc_host_list[created], 0); 
                                                 }
                                             }
                                             if (nonotify == false) {
@@ -3285,21 +3285,21 @@ static int Main(string[] args)
 			        
                         //self doc back
                         try{
-                            string device7;
+                            string callbackArgs;
                             // The primary host is always called back with rcclean, carrying
                             // errcode (0 on success, 1 on failure), so it can clear its
                             // in-progress state.
-                            device7 = "rcclean  -t \"" + vcdbatimestamp + "\" -d \"" +database+"\" -s \"" + sqlservername + "\" -rccode "+errcode;
+                            callbackArgs = "rcclean  -t \"" + vcdbatimestamp + "\" -d \"" +database+"\" -s \"" + sqlservername + "\" -rccode "+errcode;
                 
                             if (!instance.Equals("") && string.Compare(instance, "(local)", true)!=0){
-                                device7 = device7 + " -i \"" + instance + "\"";
+                                callbackArgs = callbackArgs + " -i \"" + instance + "\"";
                             }
 
-                            Logger.Write(debuglog, "command: " + device7, 0);
-                            RemObj.backExecute("rmsql.exe", device7);
+                            Logger.Write(debuglog, "command: " + callbackArgs, 0);
+                            RemObj.backExecute("rmsql.exe", callbackArgs);
                             if (nonotify == false) {
-                                device7 = passcode + " notify rc";
-                                RemObj.Execute("vcdba_sqlcli.exe", device7);
+                                callbackArgs = passcode + " notify rc";
+                                RemObj.Execute("vcdba_sqlcli.exe", callbackArgs);
                             }
                         }catch (Exception e3) {
                             Logger.Write(debuglog, e3.Message, 1);
@@ -3319,26 +3319,26 @@ static int Main(string[] args)
                         if(f==true){
                             Logger.Write(debuglog,"\nWith -f flag, we'll remove ALL the VVs that do not belong to this Instance/Database.",1);
                             Logger.Write(debuglog,"\nAre you sure you want to continue? (yes/no)-->",1);
-                            string uyor = Console.ReadLine();
-                            if (string.Compare(uyor,"yes") == 0) {
+                            string answer = Console.ReadLine();
+                            if (string.Compare(answer,"yes") == 0) {
                                 Logger.Write(debuglog,"Confirmed. User actually wants analyze to remove",0);
                             } else {
                                 Logger.Write(debuglog,"User aborted analyze -f.",0);
                                 return 1;
                             }
                         }
-                        string registryKeyFilter1 = "";
-                        string registryKeyFilter2 = "";
-                        registryKeyFilter1 = Obj.getDataPath();			
-                        registryKeyFilter1 = registryKeyFilter1 + sqlservername + "\\" + sqlservername + "_" + registryKeyFilter;
+                        string repositoryFile = "";
+                        string localRepositoryFile = "";
+                        repositoryFile = Obj.getDataPath();			
+                        repositoryFile = repositoryFile + sqlservername + "\\" + sqlservername + "_" + repositoryFileName;
 
-                        registryKeyFilter2 = DataFilePath+sqlservername;
-                        registryKeyFilter2 = registryKeyFilter2 + "\\" + sqlservername + "_" + registryKeyFilter;
+                        localRepositoryFile = DataFilePath+sqlservername;
+                        localRepositoryFile = localRepositoryFile + "\\" + sqlservername + "_" + repositoryFileName;
                         // When a local repository exists, it is copied to the agent before the
                         // analysis runs.
-                        if(System.IO.File.Exists(registryKeyFilter2)){
-                            string stuff = GetXMLPlain(registryKeyFilter2, debuglog);
-                            Obj.saveXMLPlain(stuff, registryKeyFilter1);
+                        if(System.IO.File.Exists(localRepositoryFile)){
+                            string repository = GetXMLPlain(localRepositoryFile, debuglog);
+                            Obj.saveXMLPlain(repository, repositoryFile);
                         }
                         if(loc==true){
                             args_full= args_full+" -s \""+sqlservername+"\"";
