@@ -85,7 +85,7 @@ namespace BSagent
 
                    XmlNode parentNode;
 
-                   XmlNode chilNode;
+                   XmlNode childNode;
                    try
                    {
                        foundNode = xmlDoc.SelectSingleNode(searchString);
@@ -95,8 +95,8 @@ namespace BSagent
                        Logger.Write(log, ex.ToString(), 0);
                        if (ex.ToString().Contains("has an invalid token"))
                        {
-                           string MS = timestamp + " is not found\n";
-                           Logger.Write(log, MS, 1);
+                           string message = timestamp + " is not found\n";
+                           Logger.Write(log, message, 1);
                        }
                        return "False";
                    }
@@ -150,19 +150,19 @@ namespace BSagent
                             Logger.Write(log, "Find " + parentNode.Name, 0);
                             if (parentNode.Name.Equals("Snapshot"))
                             {
-                                chilNode = parentNode.FirstChild;
-                                bool one = false;
+                                childNode = parentNode.FirstChild;
+                                bool counted = false;
                                 do
                                 {
-                                    Logger.Write(log, "Find " + chilNode.Name, 0);
-                                    if (chilNode.Name.Equals("Exposure") && !one)
+                                    Logger.Write(log, "Find " + childNode.Name, 0);
+                                    if (childNode.Name.Equals("Exposure") && !counted)
                                     {
                                         Logger.Write(log, "Count One ", 0);
                                         mountcounts = mountcounts + 1;
-                                        one = true;
+                                        counted = true;
                                     }
-                                    chilNode = chilNode.NextSibling;
-                                } while (chilNode != null);
+                                    childNode = childNode.NextSibling;
+                                } while (childNode != null);
                             }
                             parentNode = parentNode.NextSibling;
                         }while(parentNode!= null);

@@ -78,9 +78,9 @@ namespace BSagent {
 			}
 					
 			/// find  the specific backup information in registry then delete it after finishing the backupcleanupall mode
-			RegistryKey regkey1=regkey_root.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + virtualserver.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper());
-			if(regkey1 != null){
-				regkey1.Close();	///	close the registry watch 
+			RegistryKey backupKey=regkey_root.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + virtualserver.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper());
+			if(backupKey != null){
+				backupKey.Close();	///	close the registry watch 
 				Logger.Write(log,"deleting...SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + virtualserver.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() );
 				regkey_root.DeleteSubKeyTree("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\BACKUP\\\\" + virtualserver.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper()); 
 			}			
@@ -417,7 +417,7 @@ namespace BSagent {
 		///***********************************
 		/// checkversion will query the version of the installation	
 		///***********************************
-		public static string checkverison (string server, string log)
+		public static string checkversion (string server, string log)
 		{
 			Logger.Write(log, "<<checkversion>>");
 			string version = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL", "Version", "");			

@@ -33,7 +33,7 @@ namespace BSagent
             bool exist = false;
 
             // Indicate whether the instance already exists.
-            bool exist_i = false;
+            bool instanceExists = false;
 
             XmlDocument SQLServerInfoDoc = new XmlDocument();
 
@@ -82,7 +82,6 @@ namespace BSagent
                         // element has at least one child, since a null FirstChild would throw when
                         // its Name is read.
                         rootNode = rootNode.FirstChild;
-                        XmlNode tempnode;
                         do
                         {
 
@@ -95,7 +94,6 @@ namespace BSagent
                                 // the instance name. An empty Instances element, or an instance
                                 // without that shape, makes this throw.
                                 node = rootNode.FirstChild;
-                                XmlNode tempnodea;
                                 do
                                 {
 
@@ -113,18 +111,17 @@ namespace BSagent
                                         nodeToDelete.RemoveChild(node);
 
                                         Logger.Write(log, "- Current Node Name " + nodeToDelete.Name);
-                                        exist_i = true;
+                                        instanceExists = true;
                                     }
 
                                     // NextSibling is read after the removal; a removed node's
                                     // NextSibling is null, so the scan stops at the first match
                                     // and any later duplicate instance entries are left in place.
-                                    tempnodea = node.NextSibling;
-                                    node = tempnodea;
-                                } while (tempnodea != null);
+                                    node = node.NextSibling;
+                                } while (node != null);
                                 // When no instance matched, nodeToDelete is pointed at the
                                 // Instances element so the new instance still has a parent.
-                                if (!exist_i)
+                                if (!instanceExists)
                                 {
                                     nodeToDelete = rootNode;
 
@@ -132,9 +129,8 @@ namespace BSagent
 
                                 }
                             }
-                            tempnode = rootNode.NextSibling;
-                            rootNode = tempnode;
-                        } while (tempnode != null);
+                            rootNode = rootNode.NextSibling;
+                        } while (rootNode != null);
 
                         // If the server has no Instances child, nodeToDelete is still the Server
                         // element, and the new Instance is appended directly under the server.

@@ -398,7 +398,7 @@ namespace BSagent
         /// "nothing" if none does. Unlike the other methods, it searches every instance and does
         /// not use the localinst and inst filters.
         /// </summary>
-        private static string GetVCType(string xmlcontent, string server, bool localinst, string inst, string timestampp, string log)
+        private static string GetVCType(string xmlcontent, string server, bool localinst, string inst, string vcTimestamp, string log)
         {
 
             vcdbaPSlib.Logger.Write(log, "<<GetVCType>>", 0);
@@ -452,7 +452,7 @@ namespace BSagent
                                                         // same timestamp exists under more than one database
                                                         // or instance, the first one in document order
                                                         // decides the type.
-                                                        if (timestamp.Equals(timestampp))
+                                                        if (timestamp.Equals(vcTimestamp))
                                                         {
                                                             vcdbaPSlib.Logger.Write(log, "VC type is found to be: DATABASE", 0);
                                                             VCTypeFound = "database";
@@ -482,7 +482,7 @@ namespace BSagent
                                     // An instance-level match can only be reached after this
                                     // instance's Databases section has been searched, assuming
                                     // Databases comes first among the siblings.
-                                    if (timestamp.Equals(timestampp))
+                                    if (timestamp.Equals(vcTimestamp))
                                     {
                                         vcdbaPSlib.Logger.Write(log, "VC type is found to be: INSTANCE", 0);
                                         VCTypeFound = "instance";

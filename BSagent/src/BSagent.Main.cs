@@ -1141,7 +1141,7 @@ static int Main(string[] args)
  * ASIS VVSet setups
  * ******************************************/
             //Some functions require minimum 3.0 platform version for ASIS VV set supported
-            if (!checkverison(sqlservername, debuglog).Equals("2.2.3"))
+            if (!checkversion(sqlservername, debuglog).Equals("2.2.3"))
             {
                 distributed=true;		//add new parameter flag
             }

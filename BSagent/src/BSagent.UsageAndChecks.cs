@@ -366,9 +366,9 @@ Example:
             Logger.Write(log, "<<checkport>>", 0);
             Logger.Write(log, "Checking Ports ", 0);
             string portno;
-            string Removeportno;
+            string remoteportno;
             RegistryKey key;
-            RegistryKey Removekey;
+            RegistryKey remotekey;
             // Only the PortNo value is compared; the protocol setting in the same key is not
             // checked.
             key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\ZENTETRA\\VCDBA_SQL\\PROTOCOL");
@@ -381,18 +381,18 @@ Example:
             Logger.Write(log, "Local Ports founded..", 0);
             // The remote hive handle is replaced by its subkey here, so only the subkey is closed
             // below.
-            Removekey = OpenHostBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, virtualserver);
-            Removekey = Removekey.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL\PROTOCOL");
-            if(Removekey==null)
-                Removeportno = "9932";
+            remotekey = OpenHostBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, virtualserver);
+            remotekey = remotekey.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL\PROTOCOL");
+            if(remotekey==null)
+                remoteportno = "9932";
             else
-                Removeportno = Removekey.GetValue("PortNo", "9932").ToString();
+                remoteportno = remotekey.GetValue("PortNo", "9932").ToString();
 
-            if (Removekey != null)
-                Removekey.Close();
+            if (remotekey != null)
+                remotekey.Close();
             Logger.Write(log, "Remote Ports founded..", 0);
             // Returning false here makes PreRunCheck report a port mismatch and stop the job.
-            if (portno.Equals(Removeportno))
+            if (portno.Equals(remoteportno))
             {
                 return true;
             }
