@@ -1352,10 +1352,10 @@ static int Main(string[] args)
                 objectUrl = protocol + "://" + mountservername + ":" + portno + "/";
                 agentUrl = protocol + "://" + System.Net.Dns.GetHostName().ToUpper() + ":" + portno + "/";
 
-                WellKnownClientTypeEntry entry1 = new WellKnownClientTypeEntry(typeof(LocalObject), agentUrl + "LocalObject");
+                WellKnownClientTypeEntry localEntry = new WellKnownClientTypeEntry(typeof(LocalObject), agentUrl + "LocalObject");
                 // Registering the well-known client type makes the next "new LocalObject()" a
                 // proxy to the agent on this host, not a local instance.
-                RemotingConfiguration.RegisterWellKnownClientType(entry1);
+                RemotingConfiguration.RegisterWellKnownClientType(localEntry);
 
                 Logger.Write(debuglog, "LocalObj:" + agentUrl + "LocalObject", 0);
                 LocalObject LocalObj = new LocalObject();
@@ -1445,8 +1445,8 @@ static int Main(string[] args)
                                 return 1;	                       
                             }
 
-                            WellKnownClientTypeEntry entry5 = new WellKnownClientTypeEntry(typeof(RCObject), objectUrl);
-                            RemotingConfiguration.RegisterWellKnownClientType(entry5);
+                            WellKnownClientTypeEntry rcEntry = new WellKnownClientTypeEntry(typeof(RCObject), objectUrl);
+                            RemotingConfiguration.RegisterWellKnownClientType(rcEntry);
 
                             Logger.Write(debuglog, "RCObject:" + objectUrl, 0);
                             RemoteObj = new RCObject();
@@ -2569,11 +2569,11 @@ static int Main(string[] args)
                                 Obj.close();
                                 return 1;
                             }
-                            string temp_wrxml = sqlservername + "_" + database;
-                            RegistryKey temp_v = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + temp_wrxml);
-                            if(temp_v!=null){
-                                vcdbatimestamp = temp_v.GetValue("timestamp").ToString();
-                                Registry.LocalMachine.DeleteSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + temp_wrxml);
+                            string bpKeyName = sqlservername + "_" + database;
+                            RegistryKey bpKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + bpKeyName);
+                            if(bpKey!=null){
+                                vcdbatimestamp = bpKey.GetValue("timestamp").ToString();
+                                Registry.LocalMachine.DeleteSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\" + bpKeyName);
                             }else{
                                 Logger.Write(debuglog, "Couldn't find the Virtual Copy information\n",1);
                                 Obj.close();
@@ -3009,8 +3009,8 @@ static int Main(string[] args)
                             }
 
                             try{
-                                WellKnownClientTypeEntry entry4 = new WellKnownClientTypeEntry(typeof(RCObject),objectUrl);
-                                RemotingConfiguration.RegisterWellKnownClientType(entry4);
+                                WellKnownClientTypeEntry rcEntry = new WellKnownClientTypeEntry(typeof(RCObject),objectUrl);
+                                RemotingConfiguration.RegisterWellKnownClientType(rcEntry);
 
                                 Logger.Write(debuglog, "SQLObj:" + objectUrl, 0);
                                 RCObject RemObj1 = new RCObject();
@@ -3079,8 +3079,8 @@ static int Main(string[] args)
                         agentUrl = protocol + "://" + replicahostname + ":" + portno + "/";
                         Logger.Write(debuglog, "Server is:" + sqlservername + " Target is:" + replicahostname, 0);
                         objectUrl=agentUrl+"RCObject";
-                        WellKnownClientTypeEntry entry4 = new WellKnownClientTypeEntry(typeof(RCObject),objectUrl);
-                        RemotingConfiguration.RegisterWellKnownClientType(entry4);
+                        WellKnownClientTypeEntry rcEntry = new WellKnownClientTypeEntry(typeof(RCObject),objectUrl);
+                        RemotingConfiguration.RegisterWellKnownClientType(rcEntry);
 
                         Logger.Write(debuglog, "RCObject:" + objectUrl, 0);
                         RCObject RemObj = new RCObject();
